@@ -2084,9 +2084,9 @@ namespace Dratazo.Vector {
 			List<VObject> src = SortedByZ(Editable());
 			if (src.Count == 0) return;
 			if (BeforeEdit != null) BeforeEdit();
-			// When moving objects forward, the frontmost is processed first, so each object never
-			// jumps over another selected object that has not moved yet.
-			if (mode == ArrangeMode.Forward || mode == ArrangeMode.Front) src.Reverse();
+			// Forward and Back process the frontmost first, so no object jumps over another
+			// selected object that has not moved yet and the selection keeps its own order.
+			if (mode == ArrangeMode.Forward || mode == ArrangeMode.Back) src.Reverse();
 			foreach (VObject o in src) {
 				List<VObject> p = Doc.ParentList(o);
 				// Objects without a parent list are skipped. Unlike other operations, this one
@@ -2289,7 +2289,7 @@ namespace Dratazo.Vector {
 		}
 
 		// ---- adding ----------------------------------------------------------
-		public void AddObjects(List<VObject> objs, bool undo) {
+		public void AddObjects(List<VObject> objs, bool undo = true) {
 			if (objs.Count == 0) return;
 			// With undo false, the caller records the undo state itself.
 			if (undo && BeforeEdit != null) BeforeEdit();
@@ -2437,7 +2437,4 @@ namespace Dratazo.Vector {
 
 		private enum Mode { None, Pan, Marquee, MovePending, Move, Scale, Rotate, Create, Pencil, PenDrag, AnchorPending, AnchorDrag, HandleDrag, ZoomRect }
 	}
-
-	public enum ArrangeMode { Front, Forward, Backward, Back }
-	public enum AlignMode { Left, Center, Right, Top, Middle, Bottom }
 }

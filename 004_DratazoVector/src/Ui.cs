@@ -203,4 +203,126 @@ namespace Dratazo.Vector
             }
         }
     }
+
+    /// <summary>
+    /// Small building blocks of the panels: labels, fields, buttons, paint chips and segment rows.
+    /// </summary>
+    public static class Ui
+    {
+        public static TextBlock Label(string text)
+        {
+            return Theme.Text(text, 11.5, Theme.B(Theme.Current.SubText));
+        }
+
+        /// <summary>Section heading of the properties panel.</summary>
+        public static TextBlock Caption(string text)
+        {
+            var t = Theme.Text(text.ToUpperInvariant(), 10, Theme.B(Theme.Current.SubText));
+            t.FontWeight = FontWeights.SemiBold;
+            t.Margin = new Thickness(0, 10, 0, 6);
+            return t;
+        }
+
+        public static TextBox Box()
+        {
+            return new TextBox { FontFamily = Theme.UiFont, FontSize = 12, VerticalContentAlignment = VerticalAlignment.Center };
+        }
+
+        public static Button Small(string glyph, string text, string tip, RoutedEventHandler click)
+        {
+            var b = new Button
+            {
+                Padding = new Thickness(8, 4, 8, 4),
+                BorderBrush = Theme.B(Theme.Current.Border),
+            };
+            var sp = new StackPanel { Orientation = Orientation.Horizontal };
+            if (glyph != null)
+            {
+                var g = Theme.Icon(glyph, 12);
+                // The gap after the glyph is added only when text follows, so an icon-only button
+                // stays centred.
+                g.Margin = new Thickness(0, 0, text != null ? 6 : 0, 0);
+                sp.Children.Add(g);
+            }
+            if (text != null) sp.Children.Add(Theme.Text(text, 12));
+            b.Content = sp;
+            if (tip != null) b.ToolTip = tip;
+            if (click != null) b.Click += click;
+            return b;
+        }
+
+        /// <summary>A swatch button showing a paint; none is a white square crossed out in red.</summary>
+        public static Button Chip(Paint paint, double size, string tip, RoutedEventHandler click)
+        {
+            var b = new Button
+            {
+                Width = size, Height = size,
+                Padding = new Thickness(0),
+                BorderThickness = new Thickness(0),
+                Focusable = false,
+                Content = new Border
+                {
+                    CornerRadius = new CornerRadius(4),
+                    BorderBrush = Theme.B(Theme.Mix(Theme.Current.Border, Colors.White, .25)),
+                    BorderThickness = new Thickness(1),
+                    ClipToBounds = true,
+                },
+            };
+            SetChip(b, paint);
+            if (tip != null) b.ToolTip = tip;
+            if (click != null) b.Click += click;
+            return b;
+        }
+
+        public static void SetChip(Button chip, Paint paint)
+        {
+            var face = (Border)chip.Content;
+            if (paint == null || paint.IsNone)
+            {
+                double size = chip.Width;
+                face.Background = Brushes.White;
+                face.Child = new System.Windows.Shapes.Line
+                {
+                    X1 = size - 3, Y1 = 2, X2 = 2, Y2 = size - 3,
+                    Stroke = Brushes.Red, StrokeThickness = 1.5,
+                };
+            }
+            else
+            {
+                face.Child = null;
+                face.Background = Render.MakeBrush(paint);
+            }
+        }
+
+        public static Color? PickColor(Window owner, string title, Color initial)
+        {
+            return Dialogs.PickColor(owner, title, initial);
+        }
+
+        /// <summary>A row of toggles of which one is on; clicking one turns it on and reports its index.</summary>
+        public static FrameworkElement Segments(string[] labels, int selected, Action<int> onPick)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            for (int i = 0; i < labels.Length; i++)
+            {
+                int k = i;
+                var b = new System.Windows.Controls.Primitives.ToggleButton
+                {
+                    Content = Theme.Text(labels[i], 11.5),
+                    Padding = new Thickness(8, 3, 8, 3),
+                    Margin = new Thickness(0, 0, 3, 0),
+                    IsChecked = i == selected,
+                    BorderBrush = Theme.B(Theme.Current.Border),
+                    Focusable = false,
+                };
+                b.Click += (s, e) =>
+                {
+                    foreach (System.Windows.Controls.Primitives.ToggleButton o in row.Children) o.IsChecked = o == b;
+                    onPick(k);
+                };
+                row.Children.Add(b);
+            }
+            return row;
+        }
+    }
 }

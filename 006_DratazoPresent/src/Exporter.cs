@@ -325,15 +325,15 @@ namespace Dratazo.Present
                 }
                 else
                 {
-                    string name = e.Kind == ElementKind.TextBox
+                    string name = e.Kind == ElementKind.Text
                         ? (e.Role.Length > 0 ? (e.Role == "title" ? "Title " : "Text Placeholder ") : "TextBox ")
                         : "Shape ";
                     b.Append("<p:sp><p:nvSpPr><p:cNvPr id=\"" + sid + "\" name=\"" + name + sid + "\"/>");
-                    b.Append(e.Kind == ElementKind.TextBox ? "<p:cNvSpPr txBox=\"1\"/>" : "<p:cNvSpPr/>");
+                    b.Append(e.Kind == ElementKind.Text ? "<p:cNvSpPr txBox=\"1\"/>" : "<p:cNvSpPr/>");
                     b.Append("<p:nvPr/></p:nvSpPr><p:spPr>");
                     // Only lines use FlipV, which lets a line run from bottom-left to top-right.
                     b.Append(Xfrm(e.X, e.Y, e.W, e.H, e.IsLine && e.FlipV ? " flipV=\"1\"" : ""));
-                    b.Append("<a:prstGeom prst=\"" + Prst(e.Kind == ElementKind.TextBox ? ShapeKind.Rectangle : e.Shape) + "\"><a:avLst/></a:prstGeom>");
+                    b.Append("<a:prstGeom prst=\"" + Prst(e.Kind == ElementKind.Text ? ShapeKind.Rectangle : e.Shape) + "\"><a:avLst/></a:prstGeom>");
                     // Lines never get a fill. Their colour comes only from the outline.
                     b.Append(e.Fill.HasValue && !e.IsLine ? Solid(e.Fill.Value) : "<a:noFill/>");
                     if (e.Line.HasValue && e.LineWidth > 0) b.Append("<a:ln w=\"" + E(e.LineWidth) + "\">" + Solid(e.Line.Value) + "</a:ln>");

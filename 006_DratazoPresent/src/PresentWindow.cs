@@ -209,7 +209,6 @@ namespace Dratazo.Present
 			var sp = new StackPanel { Orientation = Orientation.Horizontal };
 			sp.Children.Add(Theme.Icon(glyph, 11));
 			b.Content = sp;
-			b.Foreground = Brushes.White;
 			b.Padding = new Thickness(5, 1, 5, 1);
 			b.ToolTip = tip;
 			b.Focusable = false;

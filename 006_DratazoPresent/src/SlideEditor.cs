@@ -154,7 +154,7 @@ namespace Dratazo.Present {
     }
 
     // ----------------------------------------------------------- rajzolás
-    public void StartDraw(ShapeKind? shape, bool text) {
+    public void StartDraw(ShapeKind? shape, bool text = false) {
       CommitTextEdit();
       _drawShape = shape; _drawText = text && !shape.HasValue;
       _page.Cursor = Cursors.Cross;
@@ -340,7 +340,7 @@ namespace Dratazo.Present {
 
     // ------------------------------------------------- szerkesztés helyben
     // replaceWith: ha nem null, ezzel a szöveggel indul a szerkesztés (gépelésre csere)
-    public void BeginTextEdit(SlideElement el, Point? at, string replaceWith) {
+    public void BeginTextEdit(SlideElement el, Point? at = null, string replaceWith = null) {
       CommitTextEdit();
       if (el == null || !el.HasText || _slide == null) return;
       if (!Selection.Contains(el) || Selection.Count != 1) {
@@ -449,7 +449,7 @@ namespace Dratazo.Present {
 
       // A text box with no role, no fill, no outline and only whitespace counts as an unused new
       // box and is removed instead of left as an invisible item.
-      bool wasEmptyNew = el.Kind == ElementKind.TextBox &&
+      bool wasEmptyNew = el.Kind == ElementKind.Text &&
         el.Role.Length == 0 && txt.Trim().Length == 0 && el.Fill == null && el.Line == null;
       if (_slide != null && _slide.Elements.Contains(el) && wasEmptyNew) {
         Fire(BeforeChange);
@@ -609,7 +609,7 @@ namespace Dratazo.Present {
           _origs.Clear();
           foreach (var el in Selection) _origs.Add(el.Bounds);
           // egyszerű kattintás a szövegdoboz belsejében: elengedéskor szöveg-szerkesztés indul
-          if (!mod && hit.Kind == ElementKind.TextBox && Selection.Count == 1 && InTextArea(hit, p)) _clickedText = hit;
+          if (!mod && hit.Kind == ElementKind.Text && Selection.Count == 1 && InTextArea(hit, p)) _clickedText = hit;
         } else _mode = Mode.None;
       } else {
         // 3) üres terület: ha Shift/Ctrl van, megtartjuk a kijelölést; marquee indul
@@ -840,7 +840,7 @@ namespace Dratazo.Present {
       }
       var hit = HitTest(p);
       if (hit == null) { Cursor = null; return; }
-      if (hit.Kind == ElementKind.TextBox) Cursor = InTextArea(hit, p) ? Cursors.IBeam : Cursors.SizeAll;
+      if (hit.Kind == ElementKind.Text) Cursor = InTextArea(hit, p) ? Cursors.IBeam : Cursors.SizeAll;
       else Cursor = Cursors.SizeAll;
     }
 

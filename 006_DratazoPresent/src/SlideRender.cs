@@ -67,7 +67,7 @@ namespace Dratazo.Present
         private static SolidColorBrush Br(Color c){ var b = new SolidColorBrush(c); b.Freeze(); return b; }
 
         /// <summary>Build a slide at 960x540 DIPs.</summary>
-        public static Canvas BuildSlide(Slide s, DesignTheme t, bool editor)
+        public static Canvas BuildSlide(Slide s, DesignTheme t, bool editor = false)
         {
             // ClipToBounds keeps elements placed partly off the slide from drawing outside it.
             var c = new Canvas { Width = SlideW, Height = SlideH, ClipToBounds = true };

@@ -16,7 +16,7 @@ namespace Dratazo.Sheets
         {
             var r = v as RangeValue;
             if (r != null)
-                return r.R.IsSingle ? r.Get(0, 0) : (object)ErrorValue.Value;
+                return r.Range.IsSingle ? r.Get(0, 0) : (object)ErrorValue.Value;
             return v;
         }
 

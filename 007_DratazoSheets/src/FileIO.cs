@@ -266,7 +266,7 @@ namespace Dratazo.Sheets
                     if (v is double && (cell.FormatParser == null || cell.FormatParser.Num == NumberFormat.General))
                         text = ((double)v).ToString("R", Inv); // round-trippable
                     else
-                        text = NumberFormatter.Display(v, cell.FormatParser);
+                        text = Formatter.Display(v, cell.FormatParser);
                     sb.Append(Quote(text, ','));
                 }
                 // Every line, the last one included, ends with CRLF.

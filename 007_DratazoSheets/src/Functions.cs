@@ -117,7 +117,7 @@ namespace Dratazo.Sheets
                         int rows = rng.UsedRows, cols = rng.UsedCols;
                         for (int i = 0; i < rows; i++)
                             for (int j = 0; j < cols; j++)
-                                if (!rng.Sheet.IsBlank(rng.R.Row1 + i, rng.R.Col1 + j)) n++;
+                                if (!rng.Sheet.IsBlank(rng.Range.Row1 + i, rng.Range.Col1 + j)) n++;
                     }
                     else n++;
                 }
@@ -134,7 +134,7 @@ namespace Dratazo.Sheets
                 }
                 // Every cell of the range's area is counted, and only non-empty values are
                 // subtracted. Empty strings are treated as blank.
-                return (double)(rng.R.Area - filled);
+                return (double)(rng.Range.Area - filled);
             });
             Reg("Math", "PRODUCT", 1, 255, "PRODUCT(number1, ...)", "Multiplies all the numbers.", (c, a) => Aggregate(c, a, l =>
             {
@@ -769,10 +769,10 @@ namespace Dratazo.Sheets
                 // Row 0 with column 0 returns the range itself, unchanged.
                 if (row == 0 && col == 0) return rng;
                 if (row == 0)
-                    return new RangeValue(rng.Ctx, rng.Sheet, new CellRange(rng.R.Row1, rng.R.Col1 + col - 1, rng.R.Row2, rng.R.Col1 + col - 1));
+                    return new RangeValue(rng.Ctx, rng.Sheet, new CellRange(rng.Range.Row1, rng.Range.Col1 + col - 1, rng.Range.Row2, rng.Range.Col1 + col - 1));
                 if (col == 0)
-                    return new RangeValue(rng.Ctx, rng.Sheet, new CellRange(rng.R.Row1 + row - 1, rng.R.Col1, rng.R.Row1 + row - 1, rng.R.Col2));
-                return new RangeValue(rng.Ctx, rng.Sheet, new CellRange(rng.R.Row1 + row - 1, rng.R.Col1 + col - 1, rng.R.Row1 + row - 1, rng.R.Col1 + col - 1));
+                    return new RangeValue(rng.Ctx, rng.Sheet, new CellRange(rng.Range.Row1 + row - 1, rng.Range.Col1, rng.Range.Row1 + row - 1, rng.Range.Col2));
+                return new RangeValue(rng.Ctx, rng.Sheet, new CellRange(rng.Range.Row1 + row - 1, rng.Range.Col1 + col - 1, rng.Range.Row1 + row - 1, rng.Range.Col1 + col - 1));
             });
             Reg("Lookup", "MATCH", 2, 3, "MATCH(value, range, [type])", "Position of a value in a range (type 0 = exact).", (c, a) =>
             {

@@ -12,7 +12,7 @@ namespace Dratazo.Sheets
     // back to the General rendering.
     // ======================================================================
 
-    public static class NumberFormatter
+    public static class Formatter
     {
         /// <summary>
         /// Every parse and format call in this class uses the invariant culture, so output and

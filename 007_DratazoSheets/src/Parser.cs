@@ -24,7 +24,7 @@ namespace Dratazo.Sheets
             // Lexer errors are reported before parsing so the message names the offending text,
             // not a later token.
             foreach (var t in toks)
-                if (t.T == TokenKind.Bad) throw new FormulaException("Unexpected '" + t.Text + "'");
+                if (t.Kind == TokenKind.Bad) throw new FormulaException("Unexpected '" + t.Text + "'");
             if (toks.Count == 0) throw new FormulaException("Empty formula");
             var p = new Parser(toks);
             var n = p.Comparison();
@@ -39,7 +39,7 @@ namespace Dratazo.Sheets
         bool IsOp(params string[] ops)
         {
             var t = Peek;
-            if (t == null || t.T != TokenKind.Op) return false;
+            if (t == null || t.Kind != TokenKind.Op) return false;
             foreach (var o in ops) if (t.Text == o) return true;
             return false;
         }
@@ -121,7 +121,7 @@ namespace Dratazo.Sheets
             var t = Peek;
             if (t == null) throw new FormulaException("Formula ends unexpectedly");
             _p++;
-            switch (t.T)
+            switch (t.Kind)
             {
                 case TokenKind.Num: return new ConstNode(t.Num);
                 case TokenKind.Str: return new ConstNode(t.Text);
@@ -129,8 +129,8 @@ namespace Dratazo.Sheets
                 case TokenKind.Err: return new ConstNode(ErrorValue.FromCode(t.Text));
                 case TokenKind.Ref:
                     // A range needs the adjacent ref immediately: A1:B2.
-                    if (Peek != null && Peek.T == TokenKind.Colon && _p + 1 < _t.Count
-                        && _t[_p + 1].T == TokenKind.Ref)
+                    if (Peek != null && Peek.Kind == TokenKind.Colon && _p + 1 < _t.Count
+                        && _t[_p + 1].Kind == TokenKind.Ref)
                     {
                         var b = _t[_p + 1];
                         _p += 2;
@@ -149,7 +149,7 @@ namespace Dratazo.Sheets
                     return new RefNode(t.Sheet, t.Row, t.Col);
                 case TokenKind.Ident:
                     // Function call: an identifier followed by '('.
-                    if (Peek != null && Peek.T == TokenKind.LParen)
+                    if (Peek != null && Peek.Kind == TokenKind.LParen)
                     {
                         _p++;
                         var name = t.Text.ToUpperInvariant();
@@ -159,20 +159,20 @@ namespace Dratazo.Sheets
                         if (name.StartsWith("_XLWS.")) name = name.Substring(6);
                         var args = new List<Node>();
                         // F() yields zero arguments, not one blank argument.
-                        if (Peek != null && Peek.T == TokenKind.RParen) { _p++; return new FuncNode(name, args.ToArray()); }
+                        if (Peek != null && Peek.Kind == TokenKind.RParen) { _p++; return new FuncNode(name, args.ToArray()); }
                         while (true)
                         {
                             // An empty slot, as in IF(A1,,2) or a trailing comma, becomes a
                             // BlankNode so argument positions are kept.
-                            if (Peek != null && (Peek.T == TokenKind.Comma || Peek.T == TokenKind.RParen))
+                            if (Peek != null && (Peek.Kind == TokenKind.Comma || Peek.Kind == TokenKind.RParen))
                                 args.Add(new BlankNode());
                             else
                                 args.Add(Comparison());
                             var d = Peek;
                             if (d == null) throw new FormulaException("Missing )");
                             _p++;
-                            if (d.T == TokenKind.RParen) break;
-                            if (d.T != TokenKind.Comma) throw new FormulaException("Expected , or )");
+                            if (d.Kind == TokenKind.RParen) break;
+                            if (d.Kind != TokenKind.Comma) throw new FormulaException("Expected , or )");
                         }
                         return new FuncNode(name, args.ToArray());
                     }
@@ -183,7 +183,7 @@ namespace Dratazo.Sheets
                         // A parenthesised group restarts at the weakest level, so it can contain
                         // comparisons.
                         var n = Comparison();
-                        if (Peek == null || Peek.T != TokenKind.RParen)
+                        if (Peek == null || Peek.Kind != TokenKind.RParen)
                             throw new FormulaException("Missing )");
                         _p++;
                         return n;

@@ -67,7 +67,7 @@ namespace Dratazo.Sheets
             for (int i = 0; i < toks.Count; i++)
             {
                 var t = toks[i];
-                if (t.T == TokenKind.Ident || t.T == TokenKind.Bool)
+                if (t.Kind == TokenKind.Ident || t.Kind == TokenKind.Bool)
                 {
                     // Upper-cases identifiers and booleans.
                     if (upperIdents)
@@ -78,14 +78,14 @@ namespace Dratazo.Sheets
                     }
                     continue;
                 }
-                if (t.T != TokenKind.Ref) continue;
+                if (t.Kind != TokenKind.Ref) continue;
 
                 // Gather a range LHS:RHS as one unit.
                 Token second = null;
                 int end = i;
                 // Only a directly adjacent Ref:Colon:Ref triple is a range; both ends go to the
                 // callback together so they can be adjusted as a unit.
-                if (i + 2 < toks.Count && toks[i + 1].T == TokenKind.Colon && toks[i + 2].T == TokenKind.Ref)
+                if (i + 2 < toks.Count && toks[i + 1].Kind == TokenKind.Colon && toks[i + 2].Kind == TokenKind.Ref)
                 {
                     second = toks[i + 2];
                     end = i + 2;
@@ -272,7 +272,7 @@ namespace Dratazo.Sheets
             {
                 // Every identifier token is checked; the prefix is written before the upper-cased
                 // name.
-                if (t.T == TokenKind.Ident && Functions.IsNewer(t.Text.ToUpperInvariant()))
+                if (t.Kind == TokenKind.Ident && Functions.IsNewer(t.Text.ToUpperInvariant()))
                 {
                     sb.Append(body, last, t.Start - last);
                     sb.Append("_xlfn.");

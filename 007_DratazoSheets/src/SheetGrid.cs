@@ -256,7 +256,7 @@ namespace Dratazo.Sheets
                         // shrink fractional numbers to fewer decimals first
                         if (v is double)
                         {
-                            if (f == null || (f.Num == NumFmt.General && f.Decimals < 0))
+                            if (f == null || (f.Num == NumberFormat.General && f.Decimals < 0))
                             {
                                 double num = (double)v;
                                 int dot = txt.IndexOf('.');
@@ -486,11 +486,11 @@ namespace Dratazo.Sheets
             for (int i = 0; i < toks.Count; i++)
             {
                 var t = toks[i];
-                if (t.T != TokenKind.Ref || t.WholeCol) continue;
+                if (t.Kind != TokenKind.Ref || t.WholeCol) continue;
                 CellRange rg = new CellRange(t.Row, t.Col, t.Row, t.Col);
                 // A Ref, Colon, Ref sequence counts as one range and takes one colour.
                 // Whole-column references are not highlighted.
-                if (i + 2 < toks.Count && toks[i + 1].T == TokenKind.Colon && toks[i + 2].T == TokenKind.Ref && !toks[i + 2].WholeCol)
+                if (i + 2 < toks.Count && toks[i + 1].Kind == TokenKind.Colon && toks[i + 2].Kind == TokenKind.Ref && !toks[i + 2].WholeCol)
                 { rg = new CellRange(t.Row, t.Col, toks[i + 2].Row, toks[i + 2].Col); i += 2; }
                 // A reference to another sheet still uses up a colour, so the colours match the
                 // reference order in the formula.

@@ -165,7 +165,7 @@ namespace Dratazo.Sheets
                 if (numId != 0) xf.Add(new XAttribute("applyNumberFormat", 1));
                 if (fid != 0) xf.Add(new XAttribute("applyFont", 1));
                 if (fillId != 0) xf.Add(new XAttribute("applyFill", 1));
-                if (f.Align != HAlign.Auto)
+                if (f.Align != HAlign.General)
                 {
                     xf.Add(new XAttribute("applyAlignment", 1));
                     // HAlign names lowercased must match the spreadsheet values left, center and

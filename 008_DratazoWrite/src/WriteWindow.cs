@@ -137,7 +137,7 @@ namespace Dratazo.Write
                     if (uri != null && uri.IsAbsoluteUri &&
                         (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto))
                     {
-                        try { Process.Start(uri.AbsoluteUri); } catch { }
+                        try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); } catch { }
                     }
                     e.Handled = true;
                 }));

@@ -62,7 +62,7 @@ namespace Dratazo.Motion {
 
         public bool IsOpen { get { return _open; } }
 
-        public void SetOpen(bool open, bool animate) {
+        public void SetOpen(bool open, bool animate = true) {
             _open = open;
             var rot = (RotateTransform)_chev.RenderTransform;
             rot.BeginAnimation(RotateTransform.AngleProperty, Common.Anim.To(open ? 0 : -90, animate ? 180 : 0, 0));

@@ -420,7 +420,7 @@ namespace Dratazo.Motion {
                 closed.Click += (s, e) => { l.PathClosed = closed.IsChecked == true; Commit("Closed path"); };
                 LayerCard.Body.Children.Add(closed);
             }
-            if (l.Shape == ShapeKind.Rect) LayerCard.Body.Children.Add(PropLine("Roundness", l, l.P("roundness"), 60));
+            if (l.Shape == ShapeKind.Rectangle) LayerCard.Body.Children.Add(PropLine("Roundness", l, l.P("roundness"), 60));
             if (l.Shape == ShapeKind.Star) LayerCard.Body.Children.Add(PropLine("Inner radius", l, l.P("inner"), 60));
             var fillOn = new CheckBox { Content = Theme.Text("Fill", 12), IsChecked = l.FillOn, Focusable = false, Margin = new Thickness(0, 8, 0, 2) };
             fillOn.Click += (s, e) => { l.FillOn = fillOn.IsChecked == true; Commit(l.FillOn ? "Fill on" : "Fill off"); };

@@ -72,7 +72,7 @@ namespace Dratazo.Motion
         }
         public Layer Primary => SelectedLayers.FirstOrDefault();
 
-        public void Select(Layer l, bool add)
+        public void Select(Layer l, bool add = false)
         {
             if (!add) Selected.Clear();
             if (l != null)
@@ -226,17 +226,16 @@ namespace Dratazo.Motion
             if (sel.Count == 0) return;
             foreach (var l in sel)
             {
-                c.Layers.Remove(l);
                 foreach (var ch in c.Layers)
                     if (ch.ParentId == l.Id)
                     {
-                        // The world matrix has to be read while the old parent is still set,
-                        // because the parent's own layer is already out of the list but the child
-                        // still points at its id.
+                        // The world matrix has to be read while the old parent is still set and
+                        // still in the list, so the child's world transform includes it.
                         var world = Renderer.WorldMatrix(c, ch, Time);
                         ch.ParentId = l.ParentId;
                         Rebase(c, ch, world);
                     }
+                c.Layers.Remove(l);
             }
             Selected.Clear();
             Commit("Delete layer");

@@ -62,7 +62,7 @@ namespace Dratazo.Motion
             {
                 // The canvas refits only when the whole project or the selection changes, so
                 // editing a key does not rescale the view while it is being dragged.
-                if (c == Change.Everything || c == Change.Selection) _canvas.AutoFit();
+                if (c == Change.Structure || c == Change.Selection) _canvas.AutoFit();
                 UpdateTitle();
                 _canvas.InvalidateVisual();
             };

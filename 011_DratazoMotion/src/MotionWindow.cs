@@ -35,7 +35,7 @@ namespace Dratazo.Motion
         GridSplitter _graphSplit;
         Grid _bodyGrid;
 
-        public MotionWindow(string path) : base("Dratazo Motion", single: true)
+        public MotionWindow(string path) : base("Dratazo Motion", withRibbon: true)
         {
             var work = SystemParameters.WorkArea;
             Width = Math.Min(1600, work.Width - 40);
@@ -316,8 +316,8 @@ namespace Dratazo.Motion
         {
             _statusComp = AddStatus("");
             _statusSel = AddStatus("");
-            _statusZoom = AddStatus("", end: true);
-            _statusFps = AddStatus("", end: true);
+            _statusZoom = AddStatus("", right: true);
+            _statusFps = AddStatus("", right: true);
         }
 
         void UpdateZoomText() => _statusZoom.Text = "Zoom " + Math.Round(_viewer.TargetZoom * 100) + "%";
@@ -1029,7 +1029,7 @@ namespace Dratazo.Motion
             {
                 // The copy keeps its properties and becomes the later half from t on. The original
                 // is cut to end at t.
-                var right = l.Clone(keepProps: true);
+                var right = l.Clone(newIds: true);
                 right.Name = comp.UniqueName(l.Name);
                 right.InPoint = t;
                 l.OutPoint = t;
@@ -1379,7 +1379,7 @@ namespace Dratazo.Motion
                             {
                                 // Each paste clones again, so the same clipboard can be pasted
                                 // more than once.
-                                var l = src.Clone(keepProps: true);
+                                var l = src.Clone(newIds: true);
                                 // The parent or the nested comp may be gone since the copy;
                                 // a pasted layer must not point at nothing.
                                 if (l.ParentId != null && Comp.Find(l.ParentId) == null) l.ParentId = null;

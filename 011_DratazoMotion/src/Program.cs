@@ -41,9 +41,10 @@ namespace Dratazo.Motion
                 // Divided by n, the render frame count, which matches the build loop because both
                 // use the same step and duration.
                 buildMs = (double)swB.ElapsedMilliseconds / n;
-                // Writes into a fixed subfolder of the temp path, which must already exist or
-                // WriteAllText throws.
-                System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "claude", "motion-test", "bench.txt"),
+                // Writes into a fixed subfolder of the temp path, created here if missing.
+                string benchDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "claude", "motion-test");
+                System.IO.Directory.CreateDirectory(benchDir);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(benchDir, "bench.txt"),
                     $"frames {n}  render {sw.ElapsedMilliseconds / (double)n:0.0} ms/frame  build-only {buildMs:0.0} ms");
                 return 0;
             }

@@ -157,7 +157,7 @@ public class TimelinePanel : DockPanel
 
     void OnChanged(Change c)
     {
-        if (c == Change.Composition)
+        if (c == Change.Structure)
         {
             // Fitting needs a measured ruler; before layout, the ruler's first SizeChanged does
             // the fit instead.

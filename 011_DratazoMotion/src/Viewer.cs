@@ -112,7 +112,7 @@ namespace Dratazo.Motion
         }
 
         // ========= fit / zoom =========
-        public void Fit(bool animate) {
+        public void Fit(bool animate = true) {
             // Skipped before layout gives a real size; with a zero width the fit would come out
             // negative and be clamped to 0.02.
             if (Comp == null || ActualWidth < 10) return;
@@ -123,7 +123,7 @@ namespace Dratazo.Motion
             z = Math.Max(0.02, z);
             SetView(z, (ActualWidth - Comp.Width * z) / 2, (ActualHeight - Comp.Height * z) / 2, animate);
         }
-        public void ZoomTo(double z, bool animate) {
+        public void ZoomTo(double z, bool animate = true) {
             if (Comp == null) return;
             FitMode = false;
             var c = new Point(ActualWidth / 2, ActualHeight / 2);
@@ -312,7 +312,7 @@ namespace Dratazo.Motion
                 for (int i = 0; i < _pen.Count; i++) {
                     var p = ToScreen(_pen[i].P);
                     if (_pen[i].Out.Length > 0.01) {
-                        var o1 = ToScreen(_pen[i].P + _pen[i].Out), i1 = ToScreen(_pen[i].P + _pen[i].In);
+                        Point o1 = ToScreen(_pen[i].P + _pen[i].Out), i1 = ToScreen(_pen[i].P + _pen[i].In);
                         dc.DrawLine(Pn(Color.FromArgb(160, accent.R,accent.G,accent.B),1), i1, o1);
                         dc.DrawEllipse(Br(C.Panel), Pn(accent, 1), o1, 3, 3);
                         dc.DrawEllipse(Br(C.Panel), Pn(accent, 1), i1, 3, 3);
@@ -687,8 +687,8 @@ namespace Dratazo.Motion
                     // A click or a tiny drag under 4 screen pixels creates a default 300x300 shape
                     // centred on the click.
                     if (r.Width < 4 / Zoom && r.Height < 4 / Zoom) { var p = ToComp(_downScreen); r = new Rect(p.X - 150, p.Y - 150, 300, 300); }
-                    var kind = Tool == Tool.Ellipse ? ShapeKind.Ellipse : Tool == Tool.Polygon ? ShapeKind.Polygon : Tool == Tool.Star ? ShapeKind.Star : ShapeKind.Rect;
-                    var l = _ed.NewLayer(LayerKind.Shape, kind == ShapeKind.Rect ? "Rectangle" : kind.ToString()); l.Shape = kind; l.Points = kind == ShapeKind.Polygon ? 6 : 5;
+                    var kind = Tool == Tool.Ellipse ? ShapeKind.Ellipse : Tool == Tool.Polygon ? ShapeKind.Polygon : Tool == Tool.Star ? ShapeKind.Star : ShapeKind.Rectangle;
+                    var l = _ed.NewLayer(LayerKind.Shape, kind == ShapeKind.Rectangle ? "Rectangle" : kind.ToString()); l.Shape = kind; l.Points = kind == ShapeKind.Polygon ? 6 : 5;
                     l.P("size").Value = new double[] { Math.Round(r.Width), Math.Round(r.Height) }; l.P("position").Value = new double[] { Math.Round(r.X + r.Width / 2), Math.Round(r.Y + r.Height / 2) };
                     _ed.Commit("New shape layer"); _over.InvalidateVisual();
                     break;

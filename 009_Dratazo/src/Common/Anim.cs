@@ -11,13 +11,13 @@ namespace Dratazo.Common
         public static readonly IEasingFunction Ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         public static readonly IEasingFunction EaseInOut = new CubicEase { EasingMode = EasingMode.EaseInOut };
 
-        public static DoubleAnimation To(double to, double ms, double delayMs)
+        public static DoubleAnimation To(double to, double ms = 200, double delayMs = 0)
         {
             var a = new DoubleAnimation(to, TimeSpan.FromMilliseconds(ms)) { EasingFunction = Ease };
             if (delayMs > 0) a.BeginTime = TimeSpan.FromMilliseconds(delayMs);
             return a;
         }
-        public static DoubleAnimation FromTo(double from, double to, double ms, double delayMs)
+        public static DoubleAnimation FromTo(double from, double to, double ms = 200, double delayMs = 0)
         {
             var a = To(to, ms, delayMs);
             a.From = from;
@@ -77,7 +77,7 @@ namespace Dratazo.Common
             return st;
         }
 
-        public static void FadeIn(UIElement e, double ms, double delayMs)
+        public static void FadeIn(UIElement e, double ms = 200, double delayMs = 0)
         {
             // Set before the delayed animation starts so the element stays hidden during the delay
             // instead of flashing visible.
@@ -92,7 +92,7 @@ namespace Dratazo.Common
             e.BeginAnimation(UIElement.OpacityProperty, a);
         }
 
-        public static void SlideIn(UIElement e, double dx, double dy, double ms, double delayMs)
+        public static void SlideIn(UIElement e, double dx, double dy, double ms = 240, double delayMs = 0)
         {
             // dx/dy: desired travel direction magnitude in px, animate back to 0
             FadeIn(e, ms, delayMs);
@@ -103,7 +103,7 @@ namespace Dratazo.Common
             if (dy != 0) { tt.Y = dy; tt.BeginAnimation(TranslateTransform.YProperty, FromTo(dy, 0, ms, delayMs)); }
         }
 
-        public static void PopIn(UIElement e, double ms, double delayMs)
+        public static void PopIn(UIElement e, double ms = 220, double delayMs = 0)
         {
             FadeIn(e, ms, delayMs);
             var s = Scale(e);
@@ -132,7 +132,7 @@ namespace Dratazo.Common
             s.BeginAnimation(ScaleTransform.ScaleXProperty, To(v, ms, 0));
             s.BeginAnimation(ScaleTransform.ScaleYProperty, To(v, ms, 0));
         }
-        public static void HoverLift(FrameworkElement e, double scale)
+        public static void HoverLift(FrameworkElement e, double scale = 1.04)
         {
             var s = Scale(e);
             // Hooking up events does not unhook earlier ones, so calling this twice on the same

@@ -586,7 +586,7 @@ namespace Dratazo.Common
             Title = _docName + (_dirty ? "*" : "") + " - " + AppName;
         }
 
-        public TextBlock AddStatus(string text, bool right)
+        public TextBlock AddStatus(string text, bool right = false)
         {
             var t = Theme.Text(text, 12, null);
             t.Margin = new Thickness(0, 0, 18, 0);
@@ -595,7 +595,7 @@ namespace Dratazo.Common
             return t;
         }
 
-        public void AddStatusElement(FrameworkElement e, bool right)
+        public void AddStatusElement(FrameworkElement e, bool right = false)
         {
             DockPanel.SetDock(e, right ? Dock.Right : Dock.Left);
             StatusBar.Children.Add(e);
