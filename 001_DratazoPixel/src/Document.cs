@@ -49,7 +49,7 @@ namespace Dratazo.Pixel
 
         public Int32Rect Bounds => new Int32Rect(0, 0, Width, Height);
 
-        public static Document Blank(int w, int h, int fill)
+        public static Document Blank(int w, int h, int fill = 0)
         {
             var d = new Document(w, h);
             var l = new Layer("Background", w, h);

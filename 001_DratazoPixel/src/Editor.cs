@@ -395,7 +395,7 @@ namespace Dratazo.Pixel {
         }
 
         /// <summary>Add a layer above the active one.</summary>
-        public Layer AddLayer(string name, int[] px) {
+        public Layer AddLayer(string name, int[] px = null) {
             // The new pixel buffer is sized W × H, which matches the current document.
             Layer nl = new Layer(name ?? Doc.UniqueName("Layer"), px ?? new int[W * H]);
             // Insertion is capped at the list length, so a new layer goes on top even when
@@ -495,7 +495,7 @@ namespace Dratazo.Pixel {
         public void SetActive(int i) { if (i < 0 || i >= Doc.Layers.Count || i == Doc.ActiveIndex) return; Doc.ActiveIndex = i; FireLayers(); }
 
         /// <summary>Change one layer's properties, merging rapid repeats into a single history step.</summary>
-        public void ChangeLayer(Layer l, string name, Action<Layer> change, bool merge) {
+        public void ChangeLayer(Layer l, string name, Action<Layer> change, bool merge = false) {
             // A step can only be merged into when it is the newest entry and nothing has been
             // undone past it. After an undo, Index is below Steps.Count, so a fresh step is
             // committed.
@@ -661,6 +661,9 @@ namespace Dratazo.Pixel {
             if (kind == ShapeKind.Ellipse) return new EllipseGeometry(r);
             return new RectangleGeometry(r);
         }
+
+        /// <summary>Draw a shape where the tool settings say: on its own new layer when T.ShapeNewLayer is set.</summary>
+        public void DrawShape(ShapeKind kind, Point a, Point b, bool fill, double strokeW, int color) { DrawShape(kind, a, b, fill, strokeW, color, T.ShapeNewLayer); }
 
         /// <summary>Draw a shape onto the active layer (or a new layer above it).</summary>
         public void DrawShape(ShapeKind kind, Point a, Point b, bool fill, double strokeW, int color, bool newLayer) {

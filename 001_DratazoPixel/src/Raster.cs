@@ -609,7 +609,7 @@ namespace Dratazo.Pixel {
 		/// and a scalar opacity. Normal blend only.
 		/// </summary>
 		public static void Stamp(int[] px, int w, int h, Int32Rect r,
-			int[] data, byte[] sel, double opacity) {
+			int[] data, byte[] sel, double opacity = 1) {
 
 			int op = Compositor.OpacityByte(opacity);
 			// Sprite pixels that fall outside the canvas are skipped. data is indexed in sprite

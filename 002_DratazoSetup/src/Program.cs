@@ -39,7 +39,7 @@ namespace Dratazo.Setup
             if (mode == "uninstall")
             {
                 // Relaunch from %TEMP% so the real uninstaller can delete its own folder.
-                string self = Assembly.GetExecutingAssembly().Location;
+                string self = Environment.ProcessPath;
                 string tmp = Path.Combine(Path.GetTempPath(), "DrabeBex-Uninstall.exe");
                 try { File.Copy(self, tmp, true); } catch { }
                 // The install folder is quoted so that paths with spaces arrive as a single
@@ -165,7 +165,7 @@ namespace Dratazo.Setup
             }
 
             // Keep a copy of the installer inside the folder as the uninstaller.
-            File.Copy(Assembly.GetExecutingAssembly().Location,
+            File.Copy(Environment.ProcessPath,
                       Path.Combine(dir, "Uninstall.exe"), true);
 
             progress(0.84, "Adding shortcuts");
@@ -310,6 +310,7 @@ namespace Dratazo.Setup
                     foreach (var entry in z.Entries)
                     {
                         string dest = Path.Combine(outDir, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest));
                         using (var src = entry.Open())
                         using (var dst = File.Create(dest))
                             src.CopyTo(dst);

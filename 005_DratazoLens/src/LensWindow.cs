@@ -827,7 +827,7 @@ namespace Dratazo.Lens
             RequeryIfFiltered();
         }
 
-        public void SetLabel(int label, bool toggle)
+        public void SetLabel(int label, bool toggle = false)
         {
             var t = Targets;
             if (t.Count == 0) return;

@@ -221,7 +221,7 @@ public static class UI {
         return s;
     }
 
-    public static System.Windows.Media.FormattedText FT(string text, double size, System.Windows.Media.Brush b, bool icon) {
+    public static System.Windows.Media.FormattedText FT(string text, double size, System.Windows.Media.Brush b, bool icon = false) {
         return new System.Windows.Media.FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
             new System.Windows.Media.Typeface(icon ? Theme.IconFont : Theme.UiFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
             size, b);

@@ -66,7 +66,7 @@ namespace Dratazo.Layout {
             foreach (Item it in cand) {
                 // Groups are skipped because Walk yields their children, and those children carry
                 // their own wrap settings.
-                if (ReferenceEquals(it, frame) || it.Wrap == Wrap.None || it.Hidden || it.Kind == ItemKind.Group) continue;
+                if (ReferenceEquals(it, frame) || it.Wrap == WrapMode.None || it.Hidden || it.Kind == ItemKind.Group) continue;
                 Layer l = _doc.FindLayer(it.LayerId);
                 if (l != null && !l.Visible) continue;
                 System.Windows.Rect b = it.RotatedBounds;

@@ -166,7 +166,7 @@ namespace Dratazo.Layout
             if (it.Corner != 0) x.SetAttributeValue("corner", D(it.Corner));
             Flag(x, "locked", it.Locked); Flag(x, "hidden", it.Hidden);
             Opt(x, "name", it.Name); Opt(x, "layer", it.LayerId);
-            if (it.Kind == ItemKind.Frame)
+            if (it.Kind == ItemKind.Text)
             {
                 Opt(x, "story", it.StoryId);
                 if (it.Inset != 0) x.SetAttributeValue("inset", D(it.Inset));

@@ -10,7 +10,7 @@ using System.Windows.Threading;
 namespace Dratazo.Layout
 {
     // ================================================================= PAGES
-    public class PagesCard : Common.Card
+    public class PagesCard : Card
     {
         readonly LayoutWindow W;
         readonly WrapPanel _masters = new WrapPanel();
@@ -278,7 +278,7 @@ namespace Dratazo.Layout
     }
 
     // ================================================================= SWATCHES
-    public class SwatchesCard : Common.Card
+    public class SwatchesCard : Card
     {
         readonly LayoutWindow W;
         readonly WrapPanel _brand = new WrapPanel();
