@@ -116,7 +116,7 @@ namespace Dratazo.Cut {
 			});
 		}
 
-		public static ProcResult Run(string exe, string args, int timeoutMs, System.Func<bool> cancelled) {
+		public static ProcResult Run(string exe, string args, int timeoutMs, System.Func<bool> cancelled = null) {
 			ProcResult r = new ProcResult();
 			using (System.Diagnostics.Process p = Start(exe, args)) {
 				System.Text.StringBuilder so = new System.Text.StringBuilder(), se = new System.Text.StringBuilder();

@@ -1,16 +1,6 @@
 using System.Windows.Media;
 
 namespace Dratazo.Cut {
-    /// <summary>
-    /// Title appears only in ClipKind. A title clip has no source media kind of its own.
-    /// </summary>
-    public enum MediaKind { Video, Audio, Image }
-    public enum ClipKind { Video, Audio, Image, Title }
-    /// <summary>
-    /// There are only two track kinds, so image and title clips have to sit on one of these.
-    /// </summary>
-    public enum TrackKind { Video, Audio }
-
     public static class CutColors {
         public static readonly Color Video = Color.FromRgb(94, 118, 176);
         public static readonly Color Image = Color.FromRgb(62, 142, 135);

@@ -97,7 +97,8 @@ namespace Dratazo.Cut
             return _inputs++;
         }
 
-        private void Line(string s) { _g.Append(s).Append(";\n"); }
+        // Statements are separated, not terminated: ffmpeg reads a trailing ";" as an empty filter.
+        private void Line(string s) { if (_g.Length > 0) _g.Append(";\n"); _g.Append(s); }
 
         public static GraphBuilder Build(Project p, RenderSettings s)
         {

@@ -787,7 +787,7 @@ namespace Dratazo.Cut
                 var bg = new LinearGradientBrush(Theme.Mix(baseCol, Colors.Black, 0.25), Theme.Mix(baseCol, Colors.Black, 0.6), 0);
                 dc.DrawRectangle(bg, null, body);
                 string label = c.Title != null ? c.Title.Text.Replace("\n", " ").Replace("\r", "") : "";
-                var ft = new FormattedText(label, U.Inv, FlowDirection.LeftToRight, new Typeface(Theme.Serif),
+                var ft = new FormattedText(label, U.Inv, FlowDirection.LeftToRight, new Typeface(Theme.Serif, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
                     Math.Min(20, body.Height * 0.55), Theme.B(Color.FromArgb(224, 255, 255, 255)));
                 ft.MaxLineCount = 1; ft.Trimming = TextTrimming.CharacterEllipsis;
                 // The title text width is bounded by the visible part of the clip, so the ellipsis

@@ -13,9 +13,6 @@ using Dratazo.Common;
 
 namespace Dratazo.PDF
 {
-    public enum ViewMode { Continuous, Single, Spread }
-    public enum FitMode { None, Width, Page }
-
     /// <summary>The document viewer canvas: continuous scroll with per-page
     /// virtualisation, fit/zoom navigation and annotation editing surfaces.</summary>
     public class DocViewer : Grid
@@ -34,7 +31,7 @@ namespace Dratazo.PDF
         private FitMode _fit = FitMode.Width;
         private double _zoom = 1;
         private int _viewRot;
-        private ReadingTone _tone = ReadingTone.Paper;
+        private ReadingTone _tone = ReadingTone.Normal;
         private Tool _tool = Tool.Select;
         private int _current;
 
@@ -535,7 +532,7 @@ namespace Dratazo.PDF
             ZoomTo(next, anchor, true);
         }
 
-        public void ZoomTo(double z, Point? anchor, bool animate)
+        public void ZoomTo(double z, Point? anchor = null, bool animate = true)
         {
             // Any manual zoom is clamped to 0.1..4 and switches off fitting.
             z = Math.Max(0.1, Math.Min(4, z));
@@ -616,7 +613,7 @@ namespace Dratazo.PDF
 
         // ---------------- navigation -----------------------------------
 
-        public void GoToPage(int index, bool animate)
+        public void GoToPage(int index, bool animate = true)
         {
             if (Doc == null || Doc.Pages.Count == 0) return;
             index = Math.Max(0, Math.Min(Doc.Pages.Count - 1, index));

@@ -28,7 +28,7 @@ public class SourceDoc
     }
 
     /// <summary>Opens a file synchronously.</summary>
-    public static SourceDoc Open(string path, byte[]? bytes, string? password)
+    public static SourceDoc Open(string path, byte[]? bytes = null, string? password = null)
     {
         var s = new SourceDoc { Path = path, Bytes = bytes ?? File.ReadAllBytes(path), Password = password };
         s.Engine = PdfEngine.Load(s.Bytes, password);

@@ -34,7 +34,7 @@ namespace Dratazo.PDF
         /// Each call is a self-contained BT/ET block with its own font and colour. Nothing carries
         /// over between calls.
         /// </summary>
-        public void Text(double x, double y, string s, double size, bool bold, string rgb = null)
+        public void Text(double x, double y, string s, double size, bool bold = false, string rgb = null)
         {
             _sb.Append("BT ").Append(rgb ?? "0.09 0.08 0.06").Append(" rg /")
                .Append(bold ? "F2 " : "F1 ").Append(N(size)).Append(" Tf ")

@@ -152,7 +152,7 @@ namespace Dratazo.PDF {
             return _boldNum;
         }
         /// <summary>Adds a simple text page; the content stream may use the fonts /F1 and /F2 and the image /Im1.</summary>
-        public void AddContentPage(double wPt,double hPt,string content,BitmapSource image) {
+        public void AddContentPage(double wPt,double hPt,string content,BitmapSource image=null) {
             var resources=new PdfDict();
             var fonts=new PdfDict();fonts["F1"]=W.Ref(HelveticaFont());fonts["F2"]=W.Ref(HelveticaBold());
             resources["Font"]=fonts;

@@ -98,7 +98,7 @@ namespace Dratazo.PDF
         }
 
         /// <summary>Blocking overload for callers that are already on a worker thread.</summary>
-        public static PdfEngine Load(byte[] bytes, string password)
+        public static PdfEngine Load(byte[] bytes, string password = null)
         {
             return Unwrap(LoadAsync(bytes, password));
         }
@@ -243,8 +243,8 @@ namespace Dratazo.PDF
             // Force every pixel opaque.
             for (int i = 3; i < px.Length; i += 4) px[i] = 255;
 
-            // White skips Tint, leaving the engine's colours untouched apart from opaque alpha.
-            if (tone != ReadingTone.White)
+            // Normal skips Tint, leaving the engine's colours untouched apart from opaque alpha.
+            if (tone != ReadingTone.Normal)
             {
                 Tint(px, tone);
             }

@@ -54,7 +54,7 @@ public sealed class PdfString
             StringBuilder sb = new(Bytes.Length);
             // Bytes 128 to 159 are mapped through the WinAnsi table, and all other bytes are taken
             // as their Latin-1 code point.
-            foreach (byte c in Bytes) sb.Append((char)(c < 128 || c >= 160 ? c : FontEncodings.WinAnsi[c]));
+            foreach (byte c in Bytes) sb.Append(c < 128 || c >= 160 ? (char)c : FontEncodings.WinAnsi[c]);
             return sb.ToString();
         }
     }
