@@ -1469,7 +1469,7 @@ namespace Dratazo.Cut
         }
 
         public bool Busy { get { return _mode != Mode.None; } }
-        public void Escape() { if (_mode != Mode.None) { _lanes.ReleaseMouseCapture(); CancelDrag(); } }
+        public void Escape() { if (_mode != Mode.None) { Mouse.Capture(null); CancelDrag(); } }
 
         void OnRightClick(object sender, MouseButtonEventArgs e)
         {

@@ -30,7 +30,6 @@ namespace Dratazo.Lens
         public event Action Changed;
 
         public bool CanUndo { get { return _undo.Count > 0; } }
-        public bool CanRedo { get { return _redo.Count > 0; } }
         public string UndoLabel { get { return CanUndo ? _undo[_undo.Count - 1].Label : ""; } }
 
         public void Clear()

@@ -43,7 +43,6 @@ namespace Dratazo.Lens
         readonly Dictionary<Photo, PixelBuffer> _bases = new Dictionary<Photo, PixelBuffer>();
         readonly List<Photo> _baseOrder = new List<Photo>();
         readonly List<Job> _queue = new List<Job>();
-        long _clock;
         bool _stop;
 
         public event Action<Photo> Ready;
@@ -66,8 +65,7 @@ namespace Dratazo.Lens
                 e = new Entry();
                 _entries[p] = e;
             }
-            e.Used = ++_clock;
-            if (_entries.Count > Keep) Evict();
+            e.Used = Environment.TickCount64;
             if (load && e.Stale && !e.Busy && !e.Failed)
             {
                 e.Busy = true;
@@ -184,6 +182,8 @@ namespace Dratazo.Lens
             Entry e;
             // Cleared or evicted meanwhile.
             if (!_entries.TryGetValue(j.P, out e) || e != j.E) return;
+            // Before e stops being busy, so the thumbnail that just arrived is never the one dropped.
+            if (_entries.Count > Keep) Evict();
             e.Busy = false;
             if (bmp == null) e.Failed = true;
             else
@@ -202,10 +202,13 @@ namespace Dratazo.Lens
             if (Ready != null) Ready(j.P);
         }
 
-        /// <summary>Drops the least recently drawn fifth of the thumbnails not being developed.</summary>
+        /// <summary>Drops the least recently drawn fifth of the thumbnails not being developed,
+        /// never one drawn in the last second, so a screen of more than Keep cells isn't
+        /// developed over and over.</summary>
         void Evict()
         {
-            foreach (var kv in _entries.Where(kv => !kv.Value.Busy).OrderBy(kv => kv.Value.Used).Take(Keep / 5).ToList())
+            long old = Environment.TickCount64 - 1000;
+            foreach (var kv in _entries.Where(kv => !kv.Value.Busy && kv.Value.Used < old).OrderBy(kv => kv.Value.Used).Take(Keep / 5).ToList())
                 _entries.Remove(kv.Key);
         }
     }

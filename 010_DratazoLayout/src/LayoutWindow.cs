@@ -46,7 +46,6 @@ namespace Dratazo.Layout
         // Every image asset seen since the document was opened, so a redo finds the bytes of an
         // image that the restored snapshot before it did not hold.
         readonly Dictionary<string, ImageAsset> _images = new Dictionary<string, ImageAsset>();
-        static readonly Dictionary<string, ImageSource> _thumbs = new Dictionary<string, ImageSource>();
         object _styleEdited;
         int _styleEditedAt;
 
@@ -292,23 +291,11 @@ namespace Dratazo.Layout
             head.Margin = new Thickness(0, 0, 0, 12);
             root.Children.Add(head);
             var row = new WrapPanel();
-            row.Children.Add(TemplateCard("Blank", "Choose size, margins and columns", null, () => NewBlank()));
+            row.Children.Add(TemplateCard("Blank", "Choose size, margins and columns", () => NewBlank()));
             for (int i = 0; i < Templates.Names.Length; i++)
             {
                 string name = Templates.Names[i];
-                ImageSource thumb;
-                // Templates draw their pictures, so each one is built once for its thumbnail.
-                if (!_thumbs.TryGetValue(name, out thumb))
-                {
-                    try
-                    {
-                        var t = Templates.Create(name);
-                        thumb = Renderer.Thumbnail(new DocLayout(t), 0, null, t.IsRightPage(0));
-                    }
-                    catch { }
-                    _thumbs[name] = thumb;
-                }
-                row.Children.Add(TemplateCard(name, Templates.Blurbs[i], thumb, () =>
+                row.Children.Add(TemplateCard(name, Templates.Blurbs[i], () =>
                 {
                     if (!ConfirmDiscard(Save)) return;
                     SetDocument(Templates.Create(name), null);
@@ -321,25 +308,14 @@ namespace Dratazo.Layout
             return root;
         }
 
-        Button TemplateCard(string name, string blurb, ImageSource thumb, Action open)
+        Button TemplateCard(string name, string blurb, Action open)
         {
             var p = Theme.Current;
             var b = new Button { Width = 168, Padding = new Thickness(10), Margin = new Thickness(0, 0, 14, 14), BorderBrush = Theme.B(p.Border) };
             var sp = new StackPanel();
-            var sheet = new Border { Height = 120, Width = 140, Background = Brushes.Transparent };
-            if (thumb != null)
-            {
-                var img = new Image { Source = thumb, Stretch = Stretch.Uniform };
-                RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.HighQuality);
-                sheet.Child = new Border { Child = img, Background = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            }
-            else
-            {
-                var g = Theme.Icon("\uE710", 18);
-                g.Foreground = Theme.B(p.SubText);
-                sheet.Child = new Border { Width = 80, Height = 110, Child = g, BorderBrush = Theme.B(p.SubText), BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Center };
-            }
-            sp.Children.Add(sheet);
+            var g = Theme.Icon("\uE710", 18);
+            g.Foreground = Theme.B(p.SubText);
+            sp.Children.Add(new Border { Width = 80, Height = 110, Child = g, BorderBrush = Theme.B(p.SubText), BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Center });
             var nm = Theme.Text(name, 13.5);
             nm.Margin = new Thickness(0, 8, 0, 0);
             sp.Children.Add(nm);
@@ -1046,8 +1022,6 @@ namespace Dratazo.Layout
         {
             if (s.Brand) return;
             BeginChange();
-            // What used the swatch keeps its colour as a plain value.
-            Recolor("sw:" + s.Name, Theme.Hex(s.Color));
             Doc.Swatches.Remove(s);
             EndChange(true);
         }
@@ -1084,10 +1058,13 @@ namespace Dratazo.Layout
         // ------------------------------------------------------------------ styles
 
         /// <summary>A double-click reaches the edit commands twice; the second call, for the same
-        /// style right after its dialog closed, is dropped.</summary>
+        /// style while its dialog is open or right after it closed, is dropped.</summary>
         bool EditedJustNow(object style)
         {
-            return ReferenceEquals(style, _styleEdited) && Environment.TickCount - _styleEditedAt < 500;
+            bool again = ReferenceEquals(style, _styleEdited) && Environment.TickCount - _styleEditedAt < 500;
+            _styleEdited = style;
+            _styleEditedAt = Environment.TickCount;
+            return again;
         }
 
         void StyleEditDone(object style)
