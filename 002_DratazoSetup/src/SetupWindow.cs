@@ -18,7 +18,7 @@ namespace Dratazo.Setup
         private readonly ProgressBar _bar = new ProgressBar { Height = 6, Maximum = 1, Margin = new Thickness(0, 22, 0, 6), Visibility = Visibility.Collapsed };
         private readonly TextBlock _status;
         private readonly Button _go = new Button { MinWidth = 120, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 20, 0, 0) };
-        private bool _busy;
+        private bool _busy, _done;
 
         public SetupWindow(bool uninstall, string dir)
             : base("Dratazo Setup", false)
@@ -85,7 +85,7 @@ namespace Dratazo.Setup
             root.Children.Add(_status);
             Body = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-            _go.Click += delegate { Run(); };
+            _go.Click += delegate { if (_done) Close(); else Run(); };
             Closing += (s, e) => { if (_busy) e.Cancel = true; };
         }
 
@@ -121,9 +121,9 @@ namespace Dratazo.Setup
                     return;
                 }
                 _status.Text = _uninstall ? Program.Product + " has been removed." : Program.Product + " is installed. Find it in the Start menu.";
+                _done = true;
                 _go.Content = "Close";
                 _go.IsEnabled = true;
-                _go.Click += delegate { Close(); };
             })));
         }
     }
