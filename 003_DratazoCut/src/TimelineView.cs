@@ -1469,7 +1469,14 @@ namespace Dratazo.Cut
         }
 
         public bool Busy { get { return _mode != Mode.None; } }
-        public void Escape() { if (_mode != Mode.None) { Mouse.Capture(null); CancelDrag(); } }
+        public void Escape()
+        {
+            if (_mode == Mode.None) return;
+            // A scrub ends on a frame, as on mouse-up.
+            bool scrub = _mode == Mode.Seek;
+            Mouse.Capture(null); CancelDrag();
+            if (scrub) W.ScrubEnded();
+        }
 
         void OnRightClick(object sender, MouseButtonEventArgs e)
         {

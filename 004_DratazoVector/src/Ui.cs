@@ -259,6 +259,7 @@ namespace Dratazo.Vector
                 Width = size, Height = size,
                 Padding = new Thickness(0),
                 BorderThickness = new Thickness(0),
+                HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch,
                 Focusable = false,
                 Content = new Border
                 {
