@@ -1018,20 +1018,23 @@ namespace Dratazo.PDF
             return f != null && await SaveToAsync(f);
         }
 
-        /// <summary>The pages are copied as they are and the marks go to the .cwpdf beside the
-        /// file, so they stay editable; Export flattened burns them in instead.</summary>
+        /// <summary>Untouched pages keep the main file's own bytes, and a changed page list is
+        /// copied as it is; the marks go to the .cwpdf beside the file, so they stay editable;
+        /// Export flattened burns them in instead.</summary>
         async Task<bool> SaveToAsync(string path)
         {
             Viewer.CommitEdit();
-            var res = await Build(Doc.Pages, false);
+            var doc = Doc;
+            var pages = doc.Pages.ToList();
+            var res = doc.PagesPristine ? new BuildResult { Bytes = doc.Main.Bytes } : await Build(pages, false);
             if (res == null) return false;
-            try { Exporter.WritePdfWithSidecar(path, Doc.Pages, res); }
+            try { Exporter.WritePdfWithSidecar(path, pages, res); }
             catch (Exception ex) { Failed("save", ex); return false; }
-            Doc.Path = path;
+            doc.Path = path;
             DocumentName = Doc.Name;
             Dirty = false;
             Recent.Add(AppKey, path);
-            Toast("Saved " + Doc.Name);
+            Toast("Saved " + doc.Name);
             return true;
         }
 
