@@ -99,11 +99,10 @@ namespace Dratazo.PDF
             Ribbon.SetOpen(false, false);
             UpdateStatus();
             // With a file the window opens it once shown, so a password prompt has its owner;
-            // without one the backstage offers the recent files.
-            Loaded += (_, __) =>
+            // without one, or when it can't be opened, the backstage offers the recent files.
+            Loaded += async (_, __) =>
             {
-                if (path != null && File.Exists(path)) _ = OpenPath(path);
-                else ShowBackstage();
+                if (path == null || !await OpenPath(path)) ShowBackstage();
             };
         }
 
