@@ -80,7 +80,7 @@ namespace Dratazo.Layout
             AddQuickAction("\uE7A6", "Redo (Ctrl+Y)", () => Redo());
 
             Canvas.SelectionChanged += () => { _props.Refresh(); _layers.Refresh(); UpdateStatus(); };
-            Canvas.ViewChanged += () => UpdateStatus();
+            Canvas.ViewChanged += () => { if (EditingMaster == null) CurrentPage = Canvas.PageInView(); UpdateStatus(); };
             Canvas.MouseMoved += p => _stPos.Text = "X " + Units.Fmt(p.X, Doc.Unit) + "   Y " + Units.Fmt(p.Y, Doc.Unit) + " " + Doc.Unit;
             // The first fit waits for the canvas to have a size.
             Canvas.Loaded += (s, e) => Canvas.FitPage(EditingMaster != null ? -1 : CurrentPage, false, false);
@@ -659,6 +659,8 @@ namespace Dratazo.Layout
                 _currentPage = value;
                 if (_pages == null) return;
                 _pages.Later();
+                _props.Refresh();
+                Canvas.UpdateRulers();
                 UpdateStatus();
             }
         }
@@ -896,8 +898,12 @@ namespace Dratazo.Layout
         public void GoToPage(int index, bool fit)
         {
             if (EditingMaster != null) EditMaster(null);
-            CurrentPage = Math.Max(0, Math.Min(Doc.Pages.Count - 1, index));
-            if (fit) Canvas.FitPage(CurrentPage, false, true); else Canvas.ScrollToPage(CurrentPage);
+            index = Math.Max(0, Math.Min(Doc.Pages.Count - 1, index));
+            if (fit) Canvas.FitPage(index, false, true); else Canvas.ScrollToPage(index);
+            // The scroll is laid out now, so the page in view that it reports gives way to the
+            // page asked for.
+            Canvas.UpdateLayout();
+            CurrentPage = index;
             Canvas.UpdateRulers();
             _props.Refresh();
             UpdateStatus();
@@ -966,10 +972,11 @@ namespace Dratazo.Layout
         {
             CommitEditors();
             BeginChange();
-            if (EditingMaster == m) { Canvas.ClearSelection(); EditingMaster = null; }
+            bool editing = EditingMaster == m;
+            if (editing) { Canvas.ClearSelection(); EditingMaster = null; }
             Ops.DeleteMaster(Doc, m);
             EndChange(true);
-            if (EditingMaster == null) FitPage(false);
+            if (editing) FitPage(false);
         }
 
         public void DetachMaster()
@@ -1022,6 +1029,7 @@ namespace Dratazo.Layout
         {
             if (s.Brand) return;
             BeginChange();
+            Recolor("sw:" + s.Name, Theme.Hex(s.Color));
             Doc.Swatches.Remove(s);
             EndChange(true);
         }
@@ -1397,7 +1405,11 @@ namespace Dratazo.Layout
                 }
             };
             if (arg == "async") Dispatcher.BeginInvoke(DispatcherPriority.Background, step); else step();
-            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => Screenshot(hook)));
+            // The picture waits for the window's fade-in and the cards' slide-ins (up to 830 ms
+            // from load) and for the step's own fade to end.
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.2) };
+            timer.Tick += delegate { timer.Stop(); Screenshot(hook); };
+            timer.Start();
         }
 
         void Screenshot(string hook)
