@@ -631,6 +631,13 @@ namespace Dratazo.Common
                 Background = Theme.B(t.IsDark ? t.Panel : Theme.Ink),
                 Child = col
             };
+            // The light palette's hover and press fills are near-white; on the dark column the
+            // items keep fills that their light text stays readable on.
+            if (!t.IsDark)
+            {
+                colBg.Resources["HoverFill"] = Theme.B(Theme.Mix(Theme.Ink, Colors.White, 0.12));
+                colBg.Resources["PressedFill"] = Theme.B(Theme.Mix(Theme.Ink, t.Accent, 0.35));
+            }
             var back = MakeBackstageButton("\uE72B", "", delegate { HideBackstage(); });
             back.Margin = new Thickness(6, 10, 6, 14);
             back.HorizontalAlignment = HorizontalAlignment.Left;

@@ -11,6 +11,14 @@ namespace Dratazo.Common
         {
             var m = new MenuItem { Header = header };
             if (click != null) m.Click += delegate { click(); };
+            else
+            {
+                // A submenu's popup keeps the system's light background; its items stand on the
+                // palette's panel instead, so their themed text stays readable.
+                var panel = new FrameworkElementFactory(typeof(StackPanel));
+                panel.SetValue(Panel.BackgroundProperty, Theme.B(Theme.Current.Panel));
+                m.ItemsPanel = new ItemsPanelTemplate(panel);
+            }
             return m;
         }
 

@@ -153,7 +153,7 @@ namespace Dratazo.Common
                 Foreground = Theme.B(Theme.Current.SubText)
             };
             b.MouseEnter += delegate { if (b.Background == Brushes.Transparent) b.Foreground = Theme.B(Theme.Current.Text); };
-            b.MouseLeave += delegate { Highlight(); };
+            b.MouseLeave += delegate { b.Foreground = Theme.B(Theme.Current.SubText); Highlight(); };
             return b;
         }
     }

@@ -105,6 +105,8 @@ namespace Dratazo.Common
 
         const string StylesXaml = @"
 <ResourceDictionary xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>
+  <SolidColorBrush x:Key='HoverFill' Color='{HOVER}'/>
+  <SolidColorBrush x:Key='PressedFill' Color='{PRESSED}'/>
   <Style x:Key='PlainButton' TargetType='ButtonBase'>
     <Setter Property='Foreground' Value='{TEXT}'/>
     <Setter Property='Background' Value='Transparent'/>
@@ -120,8 +122,8 @@ namespace Dratazo.Common
             <ContentPresenter Margin='{TemplateBinding Padding}' HorizontalAlignment='{TemplateBinding HorizontalContentAlignment}' VerticalAlignment='{TemplateBinding VerticalContentAlignment}' RecognizesAccessKey='True'/>
           </Border>
           <ControlTemplate.Triggers>
-            <Trigger Property='IsMouseOver' Value='True'><Setter TargetName='bd' Property='Background' Value='{HOVER}'/></Trigger>
-            <Trigger Property='IsPressed' Value='True'><Setter TargetName='bd' Property='Background' Value='{PRESSED}'/></Trigger>
+            <Trigger Property='IsMouseOver' Value='True'><Setter TargetName='bd' Property='Background' Value='{DynamicResource HoverFill}'/></Trigger>
+            <Trigger Property='IsPressed' Value='True'><Setter TargetName='bd' Property='Background' Value='{DynamicResource PressedFill}'/></Trigger>
             <Trigger Property='ToggleButton.IsChecked' Value='True'><Setter TargetName='bd' Property='Background' Value='{PRESSED}'/></Trigger>
             <Trigger Property='IsEnabled' Value='False'><Setter Property='Opacity' Value='0.4'/></Trigger>
           </ControlTemplate.Triggers>
