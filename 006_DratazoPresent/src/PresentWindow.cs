@@ -1085,8 +1085,10 @@ namespace Dratazo.Present
 			_pres.Slides.Insert(_cur + 1, s);
 			_cur++;
 			// Thumbnails are rebuilt before SelectSlide because SelectSlide scrolls the thumb at
-			// the new index into view.
+			// the new index into view. The notes box is loaded from the slide now at _cur first,
+			// so SelectSlide's commit doesn't write the previous slide's notes onto it.
 			RebuildThumbs();
+			LoadNotes();
 			SelectSlide(_cur);
 		}
 
@@ -1119,6 +1121,7 @@ namespace Dratazo.Present
 			// slides into the same index.
 			if (_cur >= _pres.Slides.Count) _cur = _pres.Slides.Count - 1;
 			RebuildThumbs();
+			LoadNotes();
 			SelectSlide(_cur);
 		}
 
@@ -1138,6 +1141,7 @@ namespace Dratazo.Present
 			_pres.Slides.Insert(to, s);
 			_cur = to;
 			RebuildThumbs();
+			LoadNotes();
 			SelectSlide(_cur);
 		}
 

@@ -74,8 +74,9 @@ namespace Dratazo.Sheets
         private RoutedEventHandler Cmd(Action a)
         {
             // Commit before the action so it sees the typed value, and return focus to the grid
-            // afterwards because ribbon buttons can't hold focus.
-            return delegate { _view.CommitEdit(); a(); _view.FocusGrid(); };
+            // afterwards because ribbon buttons can't hold focus, unless the action opened the
+            // cell editor (AutoSum, Insert Function), which keeps it.
+            return delegate { _view.CommitEdit(); a(); if (!_view.IsEditing) _view.FocusGrid(); };
         }
 
         #region ribbon building
@@ -154,12 +155,12 @@ namespace Dratazo.Sheets
         private void ShowMenu(FrameworkElement target, params object[] items)
         {
             ContextMenu cm = Menus.Show(target, items);
-            cm.Closed += delegate { _view.FocusGrid(); };
+            cm.Closed += delegate { if (!_view.IsEditing) _view.FocusGrid(); };
         }
 
         private MenuItem MI(string glyph, string label, Action a)
         {
-            Action go = delegate { _view.CommitEdit(); a(); _view.FocusGrid(); };
+            Action go = delegate { _view.CommitEdit(); a(); if (!_view.IsEditing) _view.FocusGrid(); };
             return glyph == null ? Menus.Item(label, go) : Menus.Item(glyph, label, go);
         }
 
