@@ -82,7 +82,8 @@ namespace Dratazo.Write
             PreviewDrop += OnDrop;
 
             if (path != null && System.IO.File.Exists(path)) OpenPath(path);
-            else SetDocument(Templates.Create("Blank document"), null);
+            // A file that couldn't be opened leaves the blank document, as no file does.
+            if (_path == null) SetDocument(Templates.Create("Blank document"), null);
 
             Loaded += (s, e) =>
             {
