@@ -217,12 +217,15 @@ namespace Dratazo.Cut
                 // name.
                 var folder = new Uri(baseDir.TrimEnd('\\') + "\\");
                 var file = new Uri(path);
-                // Paths on different schemes, such as a local file against a network share, cannot
-                // be made relative, so no rel attribute is written.
+                // Paths on different schemes, or a local file against a network share, for which
+                // MakeRelativeUri returns the absolute address, cannot be made relative, so no rel
+                // attribute is written.
                 if (folder.Scheme != file.Scheme) return null;
+                Uri relUri = folder.MakeRelativeUri(file);
+                if (relUri.IsAbsoluteUri) return null;
                 // The Uri escapes characters such as spaces as %20, so they are unescaped before
                 // switching to backslashes for Windows paths.
-                return Uri.UnescapeDataString(folder.MakeRelativeUri(file).ToString()).Replace('/', '\\');
+                return Uri.UnescapeDataString(relUri.ToString()).Replace('/', '\\');
             }
             catch { return null; }
         }
