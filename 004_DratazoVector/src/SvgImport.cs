@@ -298,10 +298,9 @@ namespace Dratazo.Vector
                 default: return null;
             }
 
-            // A use returns the object built for its target as is. That target already applied the
-            // style, transform and naming once, and applying them here would double them.
-            if (name == "use") return o;
-            if (!(o is VGroup)) ApplyStyle(o, st);
+            // A use keeps the style and transform that its target already applied once, and
+            // applying them here would double them. Its own name, opacity and display still apply.
+            if (name != "use" && !(o is VGroup)) ApplyStyle(o, st);
             var dn = (string)e.Attribute("data-name");
             if (string.IsNullOrEmpty(dn))
             {
@@ -314,13 +313,14 @@ namespace Dratazo.Vector
             if (string.IsNullOrEmpty(dn) && name != "use") dn = (string)e.Attribute("id");
             if (!string.IsNullOrEmpty(dn)) o.Name = dn;
             // Opacity is clamped to the range 0 to 1, and a value that does not parse counts as 1.
-            o.Opacity = Math.Max(0, Math.Min(1, Geo.P(Get(st, "opacity", "1"), 1)));
+            o.Opacity = (name == "use" ? o.Opacity : 1) * Math.Max(0, Math.Min(1, Geo.P(Get(st, "opacity", "1"), 1)));
             if (Get(st, "display", "") == "none" || Get(st, "visibility", "") == "hidden") o.Hidden = true;
             if ((string)e.Attribute("data-locked") == "1") o.Locked = true;
             // Groups keep their children already transformed and styled by the recursion, so
             // baking and stroke scaling here would apply the transform to them a second time.
-            if (!(o is VGroup))
+            if (name != "use" && !(o is VGroup))
             {
+                FixUserSpaceGradients(o);
                 if (!ctm.IsIdentity)
                 {
                     // Strokes are scaled by the square root of the absolute determinant, the mean
@@ -330,7 +330,6 @@ namespace Dratazo.Vector
                     ScaleStrokes(o, Math.Sqrt(Math.Abs(ctm.Determinant)));
                     o = Geo.Apply(o, ctm);
                 }
-                FixUserSpaceGradients(o);
             }
             return o;
         }
