@@ -52,7 +52,7 @@ namespace Dratazo.Vector
                 }
                 else if (e.Key == Key.Escape)
                 {
-                    Refresh();
+                    Refresh(true);
                     System.Windows.Input.Keyboard.ClearFocus();
                     e.Handled = true;
                 }
