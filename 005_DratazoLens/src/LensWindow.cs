@@ -110,7 +110,7 @@ namespace Dratazo.Lens
 
             string last = null;
             if (!LensPaths.TestMode)
-                foreach (var r in Recent.Get(AppKey)) if (r.EndsWith(".cwlens", StringComparison.OrdinalIgnoreCase)) { last = r; break; }
+                foreach (var r in Recent.Get(AppKey)) if (r.EndsWith(".cwlens", StringComparison.OrdinalIgnoreCase) && File.Exists(r)) { last = r; break; }
             if (last == null && File.Exists(LensPaths.DefaultCatalog)) last = LensPaths.DefaultCatalog;
 
             if (last == null || !OpenCatalog(last))
