@@ -513,9 +513,9 @@ public class ThumbGrid : Grid {
     _bar.ViewportSize = viewport;
     _bar.LargeChange = viewport * 0.9;
     _bar.Value = offset;
-    // An unneeded bar collapses in the strip but stays Hidden in the grid, so its column width
-    // doesn't change.
-    _bar.Visibility = extent > viewport + 1 ? Visibility.Visible : (Strip ? Visibility.Collapsed : Visibility.Hidden);
+    // An unneeded bar stays Hidden in both the strip and the grid, so its row height or column
+    // width doesn't change.
+    _bar.Visibility = extent > viewport + 1 ? Visibility.Visible : Visibility.Hidden;
   }
   public List<Photo> Items => _surface.Items;
   public HashSet<Photo> Selection => _surface.Selection;
