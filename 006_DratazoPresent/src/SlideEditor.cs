@@ -369,7 +369,7 @@ namespace Dratazo.Present {
           ke.Handled = true;
           var want = _editing;
           CommitTextEdit();
-          SelectOnly(want);
+          SelectOnly(_slide != null && _slide.Elements.Contains(want) ? want : null);
           _page.Focus();
         }
       };
