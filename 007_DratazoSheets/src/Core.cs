@@ -495,7 +495,7 @@ namespace Dratazo.Sheets
         {
             foreach (var s in Sheets)
                 foreach (var cell in s.Cells.Values)
-                    if (cell.IsFormula)
+                    if (cell.IsFormula && !(cell.Formula == null && cell.FormatParser != null && cell.FormatParser.Num == NumberFormat.Text))
                     {
                         string ns = rewrite(s, cell.Raw);
                         // Only formulas whose text actually changed are reparsed, and Reparse also

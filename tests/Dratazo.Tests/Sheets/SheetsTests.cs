@@ -127,5 +127,17 @@ namespace Dratazo.Tests.Sheets
             Assert.Equal("#NAME?", Shown(wb, s, "A5"));
             Assert.Equal("#VALUE!", Shown(wb, s, "A6"));
         }
+
+        [Fact]
+        public void TextFormattedLiteralStaysTextWhenRowsAreInserted()
+        {
+            var (wb, s) = Book("B3", "7");
+            s.GetOrCreate(0, 0).EnsureFmt().Num = NumberFormat.Text;
+            wb.SetInput(s, 0, 0, "=B3");
+            wb.InsertRows(s, 1, 1);
+            wb.Recalc();
+            Assert.Equal("=B3", s.Get(0, 0).Raw);
+            Assert.Equal("=B3", Shown(wb, s, "A1"));
+        }
     }
 }
