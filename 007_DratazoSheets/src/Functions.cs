@@ -623,6 +623,7 @@ namespace Dratazo.Sheets
                 double instance;
                 err = NumArg(c, a, 3, out instance);
                 if (err != null) return err;
+                if (instance < 1) return ErrorValue.Value;
                 int pos = -1;
                 // This finds the n-th occurrence. Each search starts one character after the
                 // previous hit, so overlapping matches count: in "aaa" with old "aa", instance 2
@@ -724,8 +725,20 @@ namespace Dratazo.Sheets
                 double d;
                 ErrorValue err = NumArg(c, a, 0, out d);
                 if (err != null) return err;
+                double type;
+                err = NumArg(c, a, 1, 1, out type);
+                if (err != null) return err;
+                int t = (int)type;
                 // DayOfWeek counts Sunday as 0, so adding 1 gives Sunday = 1 through Saturday = 7.
-                try { return (double)((int)DateTime.FromOADate(d).DayOfWeek + 1); }
+                try
+                {
+                    int dow = (int)DateTime.FromOADate(d).DayOfWeek;
+                    if (t == 1) return (double)(dow + 1);
+                    if (t == 2) return (double)((dow + 6) % 7 + 1);
+                    if (t == 3) return (double)((dow + 6) % 7);
+                    if (t >= 11 && t <= 17) return (double)((dow - (t - 10) + 7) % 7 + 1);
+                    return ErrorValue.Num;
+                }
                 catch { return ErrorValue.Num; }
             });
 

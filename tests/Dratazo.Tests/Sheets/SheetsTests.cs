@@ -139,5 +139,16 @@ namespace Dratazo.Tests.Sheets
             Assert.Equal("=B3", s.Get(0, 0).Raw);
             Assert.Equal("=B3", Shown(wb, s, "A1"));
         }
+
+        [Fact]
+        public void SubstituteInstanceBelowOneAndWeekdayReturnType()
+        {
+            var (wb, s) = Book("A1", "=IFERROR(SUBSTITUTE(\"abc\",\"b\",\"x\",0),\"bad\")",
+                "A2", "=WEEKDAY(DATE(2024,1,15),2)", "A3", "=WEEKDAY(DATE(2024,1,15),3)", "A4", "=WEEKDAY(DATE(2024,1,15),12)");
+            Assert.Equal("bad", Shown(wb, s, "A1"));
+            Assert.Equal("1", Shown(wb, s, "A2"));
+            Assert.Equal("0", Shown(wb, s, "A3"));
+            Assert.Equal("7", Shown(wb, s, "A4"));
+        }
     }
 }
