@@ -138,9 +138,9 @@ namespace Dratazo.Sheets
                             while (i < n && char.IsDigit(s[i])) i++;
                         }
                     }
-                    t.Kind = TokenKind.Num;
                     t.Text = s.Substring(st, i - st);
-                    t.Num = double.Parse(t.Text, NumberStyles.Float, CultureInfo.InvariantCulture);
+                    t.Kind = double.TryParse(t.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out t.Num)
+                        ? TokenKind.Num : TokenKind.Bad;
                 }
                 else if (ch == '"')
                 {

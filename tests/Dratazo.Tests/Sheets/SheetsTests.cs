@@ -150,5 +150,12 @@ namespace Dratazo.Tests.Sheets
             Assert.Equal("0", Shown(wb, s, "A3"));
             Assert.Equal("7", Shown(wb, s, "A4"));
         }
+
+        [Fact]
+        public void NonAsciiDigitsInAFormulaGiveAnErrorNotACrash()
+        {
+            var (wb, s) = Book("A1", "=\u0661+1");
+            Assert.Equal("#ERROR!", Shown(wb, s, "A1"));
+        }
     }
 }
