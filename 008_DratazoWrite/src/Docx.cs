@@ -897,8 +897,9 @@ namespace Dratazo.Write
                         // ilvl is clamped to 0 through 8, and a missing ilvl means level 0.
                         int level = (int)Math.Max(0, Math.Min(8, Num(numPr != null ? numPr.Element(W + "ilvl") : null, "val") ?? 0));
                         // Consecutive paragraphs with the same numId share one list tree; a change
-                        // of numId starts a new top-level list.
-                        if (stack.Count == 0 || stackId != numId)
+                        // of numId at level 0 starts a new top-level list, while deeper levels join
+                        // the current tree.
+                        if (stack.Count == 0 || (stackId != numId && level == 0))
                         {
                             stack.Clear(); stackId = numId;
                             System.Windows.Documents.List root = NewList(c, numId, 0);
@@ -923,8 +924,21 @@ namespace Dratazo.Write
                     }
                     else
                     {
-                        // A plain paragraph or a table ends the current list, so a later paragraph
-                        // with the same numId starts a fresh list.
+                        double? indLeft = Num(ppr != null ? ppr.Element(W + "ind") : null, "left");
+                        if (stack.Count > 0 && indLeft > 0 && indLeft.Value / Twip % 48 == 0)
+                        {
+                            // A further paragraph of a list item has no numPr, only the indentation
+                            // of its level in whole 48 px steps, so it joins the last item of that
+                            // level. Other indents, such as Quote's, end the list.
+                            int lvl = (int)Math.Max(0, Math.Min(stack.Count - 1, Math.Round(indLeft.Value / Twip / 48) - 1));
+                            while (stack.Count - 1 > lvl) stack.RemoveAt(stack.Count - 1);
+                            p.Margin = new Thickness(0, p.Margin.Top, 0, p.Margin.Bottom);
+                            p.TextIndent = 0;
+                            stack[stack.Count - 1].ListItems.LastListItem.Blocks.Add(p);
+                            continue;
+                        }
+                        // Any other plain paragraph or a table ends the current list, so a later
+                        // paragraph with the same numId starts a fresh list.
                         stack.Clear(); stackId = null;
                         target.Add(p);
                     }
