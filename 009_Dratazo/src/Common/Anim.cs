@@ -43,9 +43,9 @@ namespace Dratazo.Common
             else
             {
                 var g = new TransformGroup();
-                // The existing transform may be frozen, so its current value is copied into the
-                // group rather than reused.
-                g.Children.Add(e.RenderTransform.CloneCurrentValue());
+                // A frozen existing transform has its current value copied into the group; an
+                // unfrozen one is reused so running animations and handlers stay attached.
+                g.Children.Add(e.RenderTransform.IsFrozen ? e.RenderTransform.CloneCurrentValue() : e.RenderTransform);
                 g.Children.Add(tt);
                 e.RenderTransform = g;
             }
@@ -68,7 +68,7 @@ namespace Dratazo.Common
                 // Scale goes first in the group so it applies before any existing translation,
                 // keeping slide offsets unscaled.
                 g.Children.Add(st);
-                g.Children.Add(e.RenderTransform.CloneCurrentValue());
+                g.Children.Add(e.RenderTransform.IsFrozen ? e.RenderTransform.CloneCurrentValue() : e.RenderTransform);
                 e.RenderTransform = g;
             }
             // Centres scaling on the element, e.g. a 0.94 pop shrinks evenly from all sides; this
