@@ -539,7 +539,7 @@ namespace Dratazo.PDF
             _fit = FitMode.None;
             // Before the control is loaded there are no render frames, so the zoom is applied at
             // once.
-            if (!animate || !IsLoaded) { _target = -1; ApplyZoom(z, anchor); ZoomChanged?.Invoke(); return; }
+            if (!animate || !IsLoaded) { if (_animating) { CompositionTarget.Rendering -= OnZoomFrame; _animating = false; } _target = -1; ApplyZoom(z, anchor); ZoomChanged?.Invoke(); return; }
             // A new target during an animation restarts it from the current zoom without adding a
             // second frame handler.
             _animFrom = _zoom; _target = z; _animStart = DateTime.Now; _animAnchor = anchor;
@@ -1659,7 +1659,7 @@ namespace Dratazo.PDF
                 else if (e.Key == Key.Return && !tb.AcceptsReturn) { CommitEdit(); e.Handled = true; }
             };
             // Commit waits for the dispatcher, so a click that moved focus finishes first.
-            tb.LostKeyboardFocus += (_, __) => Dispatcher.BeginInvoke(new Action(CommitEdit));
+            tb.LostKeyboardFocus += (_, __) => Dispatcher.BeginInvoke(new Action(() => { if (_editBox == tb) CommitEdit(); }));
             tb.TextChanged += (_, __) =>
             {
                 if (_editing != null) { _editing.Text = tb.Text; FitFillText(); }
