@@ -97,7 +97,8 @@ namespace Dratazo.PDF
                 { Selection.Clear(); Selection.AddRange(_host.Doc.Pages); RefreshSelection(); e.Handled = true; }
                 else if (e.Key == Key.Escape) { _host.CloseOrganise(); e.Handled = true; }
             };
-            _scroll.MouseLeftButtonDown += (s, e) => { Selection.Clear(); RefreshSelection(); };
+            _scroll.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) =>
+            { if (e.OriginalSource == _scroll) { Selection.Clear(); RefreshSelection(); } }), true);
         }
 
         Button Tool(string icon, string label, Action a)
