@@ -17,6 +17,8 @@ namespace Dratazo.PDF
         private readonly Dictionary<int, int[]> _inStream = new Dictionary<int, int[]>();
         private readonly Dictionary<int, object> _cache = new Dictionary<int, object>();
         private readonly Dictionary<int, Dictionary<int, object>> _objStms = new Dictionary<int, Dictionary<int, object>>();
+        // objects marked free by the classic table of the section being read; its XRefStm may still locate them
+        private readonly HashSet<int> _sectionFree = new HashSet<int>();
 
         public List<PdfPageInfo> Pages = new List<PdfPageInfo>();
 
@@ -76,6 +78,7 @@ namespace Dratazo.PDF
             bool first = true;
             while (off > 0 && off < Data.Length && seen.Add(off))
             {
+                _sectionFree.Clear();
                 PdfDict trailer = ReadXrefAt((int)off);
                 if (trailer == null) return false;
                 if (first) { Trailer = trailer; first = false; }
@@ -122,7 +125,10 @@ namespace Dratazo.PDF
                         else if (op.Name == "f")
                         {
                             if (!_offsets.ContainsKey(objn) && !_inStream.ContainsKey(objn))
+                            {
                                 _offsets[objn] = -1;
+                                _sectionFree.Add(objn);
+                            }
                         }
                     }
                 }
@@ -159,7 +165,8 @@ namespace Dratazo.PDF
                         long f1 = Field(data, p, w1); p += w1;
                         long f2 = Field(data, p, w2); p += w2;
                         int objn = start + i;
-                        if (_offsets.ContainsKey(objn) || _inStream.ContainsKey(objn)) continue;
+                        if (_sectionFree.Remove(objn)) _offsets.Remove(objn);
+                        else if (_offsets.ContainsKey(objn) || _inStream.ContainsKey(objn)) continue;
                         if (t == 1) _offsets[objn] = f1;
                         else if (t == 2) _inStream[objn] = new int[] { (int)f1, (int)f2 };
                         else if (t == 0) _offsets[objn] = -1;

@@ -128,6 +128,31 @@ namespace Dratazo.Tests.Pdf
         }
 
         [Fact]
+        public void HybridFileFindsObjectsItsTableMarksFree()
+        {
+            // The font sits in object stream 5. The classic table lists it free; the table's
+            // XRefStm (object 6) holds its place, as a hybrid-reference file writes it.
+            var sb = new StringBuilder("%PDF-1.5\n");
+            var at = new List<int>();
+            Action<string> obj = s => { at.Add(sb.Length); sb.Append(at.Count).Append(" 0 obj\n").Append(s).Append("\nendobj\n"); };
+            obj("<</Type/Catalog/Pages 2 0 R>>");
+            obj("<</Type/Pages/Kids[3 0 R]/Count 1>>");
+            obj("<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]/Resources<</Font<</F1 4 0 R>>>>>>");
+            at.Add(0);
+            string font = "4 0 <</Type/Font/Subtype/Type1/BaseFont/Helvetica>>";
+            obj("<</Type/ObjStm/N 1/First 4/Length " + font.Length + ">>\nstream\n" + font + "\nendstream");
+            obj("<</Type/XRef/Size 7/W[1 1 1]/Index[4 1]/Length 3>>\nstream\n\u0002\u0005\u0000\nendstream");
+            int xref = sb.Length;
+            sb.Append("xref\n0 7\n0000000000 65535 f \n");
+            foreach (int off in at) sb.Append(off.ToString("D10")).Append(off > 0 ? " 00000 n \n" : " 00000 f \n");
+            sb.Append("trailer\n<</Size 7/Root 1 0 R/XRefStm " + at[5] + ">>\nstartxref\n" + xref + "\n%%EOF\n");
+            var f = new PdfFile(Encoding.ASCII.GetBytes(sb.ToString()));
+            Assert.False(f.Repaired);
+            var fonts = f.Dict(f.Dict(f.Pages[0].Resources).Get("Font"));
+            Assert.Equal("Helvetica", f.Dict(fonts.Get("F1"))?.NameOf("BaseFont"));
+        }
+
+        [Fact]
         public void OutlineDestinationsComeBackAsPageIndices()
         {
             var bytes = ThreePages((w, cat, pages) =>
