@@ -103,7 +103,7 @@ namespace Dratazo.Layout {
             List<Item> chain = ChainOf(s);
             StoryLayout lay = TextEngine.Layout(_doc, s, chain,
                 it => pageIndex + 1,
-                it => Obstacles(it, OwnerOf(it), null));
+                it => Obstacles(it, pageIndex >= 0 && pageIndex < _doc.Pages.Count ? _doc.Pages[pageIndex] : null, OwnerOf(it)));
             _master[key] = lay;
             return lay;
         }
