@@ -141,7 +141,7 @@ namespace Dratazo.Layout
                 {
                     // Escape restores the last shown value, including the blank state of a mixed
                     // field, and discards whatever was typed.
-                    Show(_value, _mixed);
+                    Box.Text = _mixed ? "" : _fmt(_value);
                     e.Handled = true;
                 }
             };
