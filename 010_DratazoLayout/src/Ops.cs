@@ -107,12 +107,14 @@ namespace Dratazo.Layout
             if (at < 0 || at == s.Chain.Count - 1) return;
             List<string> rest = s.Chain.GetRange(at + 1, s.Chain.Count - at - 1);
             s.Chain.RemoveRange(at + 1, rest.Count);
+            Story ns = null;
             foreach (string id in rest)
             {
                 Item f = doc.FindItem(id); if (f == null) continue;
-                // Each detached frame becomes a separate empty story, so the text stays with the
-                // chain that keeps the first frame.
-                doc.NewStory(f, "Body", "");
+                // The detached frames stay threaded together in one new empty story, so the text
+                // stays with the chain that keeps the first frame.
+                if (ns == null) ns = doc.NewStory(f, "Body", "");
+                else { ns.Chain.Add(f.Id); f.StoryId = ns.Id; }
             }
             doc.Touch();
         }
