@@ -419,6 +419,7 @@ namespace Dratazo.Layout
                     }
                     else if (cs.Bold) on = wv is FontWeight && ((FontWeight)wv).ToOpenTypeWeight() >= 600 && !ps.Bold;
                     else if (cs.Italic) on = stv is FontStyle && (FontStyle)stv != FontStyles.Normal && !ps.Italic;
+                    else if (cs.Underline) { TextDecorationCollection ud = _rtb.Selection.GetPropertyValue(Inline.TextDecorationsProperty) as TextDecorationCollection; on = ud != null && ud.Count > 0; }
                 }
                 tb.IsChecked = on;
             }
