@@ -95,14 +95,14 @@ namespace Dratazo.Motion
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi))
             {
-                // stderr is read asynchronously while stdout is read to the end. Reading both one
+                // stderr and stdout are both read asynchronously. Reading both one
                 // after the other can deadlock once either pipe buffer fills.
                 var err = p.StandardError.ReadToEndAsync();
-                var outp = p.StandardOutput.ReadToEnd();
-                // The timeout only limits the wait. The process is not killed, and the output
+                var outp = p.StandardOutput.ReadToEndAsync();
+                // A process still running at the timeout is killed, and the output
                 // gathered so far is returned.
-                p.WaitForExit(timeoutMs);
-                return outp + err.Result;
+                if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } }
+                return outp.Result + err.Result;
             }
         }
     }
