@@ -34,6 +34,7 @@ namespace Dratazo.Motion
                 int n = 0; double bt = 0;
                 // Only every second frame is sampled (2 / Fps per step) to keep the run short.
                 while (bt < c.Duration) { Renderer.RenderFrame(proj, c, bt, bw, bh); n++; bt += 2.0 / c.Fps; }
+                sw.Stop();
                 double buildMs = 0;
                 var swB = System.Diagnostics.Stopwatch.StartNew();
                 double tb = 0;
