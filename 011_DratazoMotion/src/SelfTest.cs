@@ -50,7 +50,7 @@ namespace Dratazo.Motion
         {
             _log = new StringBuilder();
             _pass = _fail = 0;
-            string dir = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "tester", "motion-test");
+            string dir = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "tester", "motion-test"));
             Directory.CreateDirectory(dir);
 
             // tests and names are matched by index, so both arrays must keep the same order and
