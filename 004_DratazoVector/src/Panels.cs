@@ -465,7 +465,7 @@ namespace Dratazo.Vector
         private Button MakeSwatch(Paint p, bool user)
         {
             Paint paint = p;
-            string tip = (paint.Kind == PaintKind.Solid ? Theme2.Hex6(paint.Color) : "Gradient") +
+            string tip = (paint.Kind == PaintKind.Solid ? ColorUtil.Hex6(paint.Color) : "Gradient") +
                          (user ? "  (right-click to remove)" : "");
             Button b = Ui.Chip(paint, 24, tip, null);
             b.Margin = new Thickness(0, 0, 4, 4);
@@ -583,7 +583,7 @@ namespace Dratazo.Vector
                 Color a = Stops[0].Color;
                 // A single stop gets a second stop at offset 1, 45% darker, so the result always
                 // has at least two stops.
-                Stops.Add(new GradStop(1, Theme2.Darken(a, 0.45)));
+                Stops.Add(new GradStop(1, ColorUtil.Darken(a, 0.45)));
             }
             // Kept sorted by offset.
             Stops.Sort(delegate(GradStop x, GradStop y) { return x.Offset.CompareTo(y.Offset); });

@@ -353,7 +353,7 @@ namespace Dratazo.Vector
                 // built from the current solid colour, or a fixed colour from None: lighter at 0,
                 // darker at 1, at 90 degrees.
                 if (p.IsGradient && !cur.IsGradient) { p.Stops.Clear(); var inCol = cur.Kind == PaintKind.Solid ? cur.Color : Color.FromRgb(0xF6, 0xC1, 0x6B);
-                    p.Stops.Add(new GradStop(0, Dratazo.Common.Theme.Mix(inCol, Colors.White, .25))); p.Stops.Add(new GradStop(1, Theme2.Darken(inCol, 0.4))); p.Angle = 90; }
+                    p.Stops.Add(new GradStop(0, Dratazo.Common.Theme.Mix(inCol, Colors.White, .25))); p.Stops.Add(new GradStop(1, ColorUtil.Darken(inCol, 0.4))); p.Angle = 90; }
                 replace(p);
             }));
             col.Children.Add(row);

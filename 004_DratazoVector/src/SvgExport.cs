@@ -50,7 +50,7 @@ namespace Dratazo.Vector
         static string F(double v) { return Geo.F(Math.Round(v, 4)); }
         static string Esc(string s) { return (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;"); }
         static string Mat(Matrix m) { return "matrix(" + F(m.M11) + " " + F(m.M12) + " " + F(m.M21) + " " + F(m.M22) + " " + F(m.OffsetX) + " " + F(m.OffsetY) + ")"; }
-        static string Col(Color c) { return Theme2.Hex6(c); }
+        static string Col(Color c) { return ColorUtil.Hex6(c); }
 
         static string PaintAttr(string name, Paint p, StringBuilder defs, int[] gid)
         {

@@ -731,7 +731,7 @@ namespace Dratazo.Vector
         }
     }
 
-    public static class Theme2
+    public static class ColorUtil
     {
         public static System.Windows.Media.Color Darken(System.Windows.Media.Color c, double t) =>
             System.Windows.Media.Color.FromArgb(c.A, (byte)(c.R * (1 - t)), (byte)(c.G * (1 - t)), (byte)(c.B * (1 - t)));

@@ -15,7 +15,7 @@ namespace Dratazo.Lens {
 public class LensSlider : Grid {
 	public readonly double Min, Max, Default;
 	public readonly int Decimals;
-	public string Name2;
+	public string LabelText;
 	double _value;
 	readonly TextBlock _label, _valueText;
 	readonly TextBox _edit;
@@ -27,7 +27,7 @@ public class LensSlider : Grid {
 		Palette p = Theme.Current;
 		Min = min; Max = max; Default = def; Decimals = decimals;
 		_value = def;
-		Name2 = label;
+		LabelText = label;
 		Margin = new Thickness(0, 1, 0, 1);
 		RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 		RowDefinitions.Add(new RowDefinition { Height = new GridLength(20) });

@@ -293,7 +293,7 @@ namespace Dratazo.Motion
       for (int li = 0; li < lines.Length; li++)
       {
         var line = lines[li];
-        var line_chars = new List<Glyph1>();
+        var line_chars = new List<TextGlyph>();
         double x = 0;
         for (int i = 0; i < line.Length; i++)
         {
@@ -306,7 +306,7 @@ namespace Dratazo.Motion
           }
           var ft = new FormattedText(ch, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
             tf, fontSize, Brushes.White);
-          var g = new Glyph1 { Ch = ch, Ft = ft, X = x, W = ft.WidthIncludingTrailingWhitespace,
+          var g = new TextGlyph { Ch = ch, Ft = ft, X = x, W = ft.WidthIncludingTrailingWhitespace,
                                H = ft.Height, Index = glyphIndex++ };
           line_chars.Add(g);
           x += g.W + tracking;

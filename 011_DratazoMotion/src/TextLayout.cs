@@ -32,7 +32,7 @@ namespace Dratazo.Motion
         }
     }
 
-    public class Glyph1
+    public class TextGlyph
     {
         public string Ch;
         public FormattedText Ft;   // one character
@@ -42,7 +42,7 @@ namespace Dratazo.Motion
 
     public class TextLayout
     {
-        public List<Glyph1> Glyphs = new List<Glyph1>();
+        public List<TextGlyph> Glyphs = new List<TextGlyph>();
         public Rect Bounds;
         public int Count;
     }

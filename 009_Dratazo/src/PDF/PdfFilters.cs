@@ -25,12 +25,12 @@ namespace Dratazo.PDF
             catch (Exception)
             {
                 // keep whatever was produced; try alternate start if nothing decoded
-                if (result.Length == 0 && start == 0 && data.Length > 2) return Inflate2(data);
+                if (result.Length == 0 && start == 0 && data.Length > 2) return InflateSkippingHeader(data);
             }
             return result.ToArray();
         }
 
-        static byte[] Inflate2(byte[] data)
+        static byte[] InflateSkippingHeader(byte[] data)
         {
             var result = new MemoryStream();
             try
