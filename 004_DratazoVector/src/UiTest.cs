@@ -188,7 +188,7 @@ namespace Dratazo.Vector {
             Drag(S(rb.X + 100, rb.Y + 50), S(rb.X + 160, rb.Y + 50), ModifierKeys.Shift);
             var g2 = Geo.Bounds(Cv.Sel[0]);
             Check("Shift constrains the move to an axis", Near(g2.Y, rb.Y, 1e-2) && Near(g2.X, rb.X + 60, 1), R(g2));
-            Cv.Undo2(w);
+            w.Undo();
 
             // ---- 5. corner resize, then Shift keeps the proportions ----
             rb = Geo.Bounds(Cv.Sel[0]);
@@ -478,10 +478,5 @@ namespace Dratazo.Vector {
                 }
             } catch { }
         }
-    }
-
-    // small helpers the test reaches for on the canvas type
-    public static class CanvasTestExt {
-        public static void Undo2(this VectorCanvas cv, VectorWindow w) { w.Undo(); }
     }
 }
