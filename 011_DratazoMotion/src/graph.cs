@@ -582,7 +582,7 @@ namespace Dratazo.Motion
         public bool Hold;
         public double OX = 1.0 / 3, OY = 1.0 / 3, IX = 2.0 / 3, IY = 2.0 / 3;
 
-        [NonSerializedAttr]
+        [NonSerialized]
         public bool Selected;
 
         public Keyframe Clone()
@@ -592,11 +592,6 @@ namespace Dratazo.Motion
             k.V = (double[])V.Clone();
             return k;
         }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class NonSerializedAttr : Attribute
-    {
     }
 
     /// <summary>
