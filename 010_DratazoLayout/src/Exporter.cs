@@ -40,7 +40,7 @@ namespace Dratazo.Layout
         }
 
         private const double TrimMark = 18;       // length of the mark lines (pt)
-        public  const double MarkPad  = 40;       // paper beyond TrimW/TrimH+bleed when marks are on
+        public  const double MarkPad  = 40;       // paper beyond PageW/PageH+bleed when marks are on
 
         public static void DrawCropMarks(DrawingContext dc, LayDoc doc, double pad, string slug)
         {

@@ -169,7 +169,7 @@ namespace Dratazo.Layout {
             for (int i = 0; i < pushed; i++) dc.Pop();
         }
 
-        /// <summary>Where an image actually lands inside its frame for Fill/Fit/Stretch.</summary>
+        /// <summary>Where an image actually lands inside its frame for Fill/Fit/Center.</summary>
         public static System.Windows.Rect ImageRect(Item it, ImageAsset a) {
             System.Windows.Size nat = a.NaturalSize;
             // A zero natural size falls back to the frame bounds.
@@ -190,8 +190,8 @@ namespace Dratazo.Layout {
             System.Windows.Rect dr = ImageRect(it, a);
             if (dr.Width <= 0) return 0;
             // Drawn width is in 96-per-inch units. For example, 1200 pixels drawn 288 units wide
-            // gives 1200 / 3 = 400 ppi. Only width is used, which matches height when the aspect
-            // is kept (everything except Stretch).
+            // gives 1200 / 3 = 400 ppi. Only width is used, which matches height because every
+            // fit mode keeps the aspect.
             return a.PixelW / (dr.Width / 96.0);
         }
 

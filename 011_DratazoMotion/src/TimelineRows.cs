@@ -39,9 +39,9 @@ namespace Dratazo.Motion {
     public class RowInfo {
         public RowKind Kind;
         public Layer L;
-        public Prop P;          // for PropRow
-        public String Group;    // for AnimatorRow
-        public Effect Fx;       // for EffectRow
+        public Prop P;          // for Prop rows
+        public String Group;    // for Group and Prop rows
+        public Effect Fx;       // for the Group row of an effect
         public Grid Grid;               // two-column host (name | lanes)
         public Border Left;             // column-0 name panel
         public TrackRow Track;          // column-1 lane (key diamonds)
