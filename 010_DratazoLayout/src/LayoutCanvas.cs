@@ -788,8 +788,8 @@ namespace Dratazo.Layout
             double next = cur;
             // The 0.001 margin skips the current step. For example, at 0.33 the next step up is
             // 0.5.
-            if (dir > 0) { foreach (var s in steps) { double sv = (double)s; if (sv > cur + .001) { next = sv; break; } } }
-            else { for (int i = steps.Length - 1; i >= 0; i--) { double sv = (double)steps[i]; if (sv < cur - .001) { next = sv; break; } } }
+            if (dir > 0) { foreach (var s in steps) { if (s > cur + .001) { next = s; break; } } }
+            else { for (int i = steps.Length - 1; i >= 0; i--) { if (steps[i] < cur - .001) { next = steps[i]; break; } } }
             AnimateZoom(next, null);
         }
 
@@ -1400,8 +1400,8 @@ namespace Dratazo.Layout
             if (!ShowGuides || Preview) return false;
             foreach (var s in Slots)
             {
-                foreach (var g in s.Page.GuidesX) { double d = (double)g; if (Math.Abs(s.Origin.X + d - b.X) < 4 / _zoom && b.Y > s.Origin.Y - 20 && b.Y < s.Origin.Y + Doc.PageH + 20) return true; }
-                foreach (var g in s.Page.GuidesY) { double d = (double)g; if (Math.Abs(s.Origin.Y + d - b.Y) < 4 / _zoom && b.X > s.Origin.X - 20 && b.X < s.Origin.X + Doc.PageW + 20) return true; }
+                foreach (var d in s.Page.GuidesX) { if (Math.Abs(s.Origin.X + d - b.X) < 4 / _zoom && b.Y > s.Origin.Y - 20 && b.Y < s.Origin.Y + Doc.PageH + 20) return true; }
+                foreach (var d in s.Page.GuidesY) { if (Math.Abs(s.Origin.Y + d - b.Y) < 4 / _zoom && b.X > s.Origin.X - 20 && b.X < s.Origin.X + Doc.PageW + 20) return true; }
             }
             return false;
         }

@@ -197,7 +197,7 @@ namespace Dratazo.Layout {
 
         static void DrawImageFrame(System.Windows.Media.DrawingContext dc, LayDoc doc, Item it, System.Windows.Media.Brush fill, System.Windows.Media.Pen pen, RenderOpts o) {
             System.Windows.Rect b = it.Bounds;
-            System.Windows.Media.Geometry geo = it.Corner > 0 ? (System.Windows.Media.Geometry)new System.Windows.Media.RectangleGeometry(b, it.Corner, it.Corner)
+            System.Windows.Media.Geometry geo = it.Corner > 0 ? new System.Windows.Media.RectangleGeometry(b, it.Corner, it.Corner)
                                                               : new System.Windows.Media.RectangleGeometry(b);
             if (fill != null) dc.DrawGeometry(fill, null, geo);
             ImageAsset a = doc.GetImage(it.ImageId);

@@ -474,7 +474,7 @@ namespace Dratazo.Layout
             ParaStyle ps = Doc.PStyle(p != null ? p.Tag as string ?? "Body" : "Body");
             if (!string.IsNullOrEmpty(cs.Color))
                 sel.ApplyPropertyValue(TextElement.ForegroundProperty,
-                    on ? (Brush)new SolidColorBrush(Shown(Doc.ColorOr(cs.Color, Colors.Black))) : ShownBrush(ps.Color, Colors.Black));
+                    on ? new SolidColorBrush(Shown(Doc.ColorOr(cs.Color, Colors.Black))) : ShownBrush(ps.Color, Colors.Black));
             if (cs.Bold)
                 sel.ApplyPropertyValue(TextElement.FontWeightProperty, on ? FontWeights.Bold : (ps.Bold ? FontWeights.Bold : FontWeights.Normal));
             if (cs.Italic)
