@@ -63,9 +63,9 @@ namespace Dratazo.Present
             // The 960 x 540 slide is scaled uniformly to fit inside a 4% margin and then centred.
             // For a 1056 x 816 page the margin is 32.64, s = min(1.032, 1.390) = 1.032, and the
             // slide is drawn at about 990.7 x 557.3.
-            double s = Math.Min((pw - 2 * margin) / 960, (ph - 2 * margin) / 540);
-            double w = 960 * s;
-            double h = 540 * s;
+            double s = Math.Min((pw - 2 * margin) / SlideRender.SlideW, (ph - 2 * margin) / SlideRender.SlideH);
+            double w = SlideRender.SlideW * s;
+            double h = SlideRender.SlideH * s;
             foreach (Slide sl in p.Slides)
             {
                 var page = new FixedPage();

@@ -302,7 +302,7 @@ namespace Dratazo.Present {
             // Fit inside the visible part of the slide, preserving proportions, never up-scaled.
             double scale = Math.Min(1.0, Math.Min(640.0 / w, 400.0 / h));
             e.W = w * scale; e.H = h * scale;
-            e.X = (960 - e.W) / 2; e.Y = (540 - e.H) / 2;
+            e.X = (SlideRender.SlideW - e.W) / 2; e.Y = (SlideRender.SlideH - e.H) / 2;
             e.Line = null;
             return e;
         }

@@ -64,13 +64,13 @@ namespace Dratazo.Present {
       Background = Dratazo.Common.Theme.B(Dratazo.Common.Theme.Current?.Canvas ?? Color.FromRgb(230, 230, 230)); // a lap szürke háttere
       ClipToBounds = true;
 
-      _page.Width = 960; _page.Height = 540;
+      _page.Width = SlideRender.SlideW; _page.Height = SlideRender.SlideH;
       // A transparent background makes empty page areas hit-testable, so marquee selection can
       // start there.
       _page.Background = Brushes.Transparent;          // hit-test a lapra hull
       _page.Focusable = true;                          // Ctrl+billentyűk a lapon
       _page.FocusVisualStyle = null;
-      _bg.Width = 960; _bg.Height = 540; _bg.ClipToBounds = true;
+      _bg.Width = SlideRender.SlideW; _bg.Height = SlideRender.SlideH; _bg.ClipToBounds = true;
       _overlay.IsHitTestVisible = false;
       _page.Children.Add(_bg); _page.Children.Add(_layer); _page.Children.Add(_overlay);
       TextOptions.SetTextFormattingMode(_page, TextFormattingMode.Ideal);
@@ -141,14 +141,14 @@ namespace Dratazo.Present {
       // Skips fitting while the viewer is not yet laid out or too small, keeping the previous
       // zoom.
       if (w <= 20 || h <= 20) return;
-      double sFit = Math.Min(w / 960.0, h / 540.0);   // desired on-screen scale
+      double sFit = Math.Min(w / SlideRender.SlideW, h / SlideRender.SlideH);   // desired on-screen scale
       // The fitted zoom is in point units: sFit is screen pixels per point, divided by 96/72. Only
       // the 0.1 floor applies here, not the 4.0 cap used by SetZoom.
       _zoom = Math.Max(0.1, sFit * 72.0 / 96.0);
       ApplyZoom();
     }
     void ApplyZoom() {
-      _box.Width = 960 * Scale; _box.Height = 540 * Scale;
+      _box.Width = SlideRender.SlideW * Scale; _box.Height = SlideRender.SlideH * Scale;
       UpdateOverlay();
       if (ZoomChanged != null) ZoomChanged();
     }
@@ -315,7 +315,7 @@ namespace Dratazo.Present {
     public void Align(int how) {
       if (Selection.Count == 0) return;
       // A single item aligns to the 960×540 page; several align to the union of their own bounds.
-      var bounds = Selection.Count == 1 ? new Rect(0, 0, 960, 540) : UnionOf(Selection);
+      var bounds = Selection.Count == 1 ? new Rect(0, 0, SlideRender.SlideW, SlideRender.SlideH) : UnionOf(Selection);
       Fire(BeforeChange);
       foreach (var e in Selection) {
         switch (how) {
