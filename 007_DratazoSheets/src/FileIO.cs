@@ -369,8 +369,8 @@ namespace Dratazo.Sheets
             List<List<string>> rows = ParseDelimited(text, DetectDelimiter(text));
             // Rows beyond 65536 and columns beyond 256 are dropped without notice; empty fields
             // are not entered.
-            for (int r = 0; r < rows.Count && r < 65536; r++)
-                for (int c = 0; c < rows[r].Count && c < 256; c++)
+            for (int r = 0; r < rows.Count && r < Addr.MaxRows; r++)
+                for (int c = 0; c < rows[r].Count && c < Addr.MaxCols; c++)
                     if (rows[r][c].Length > 0)
                         wb.SetInput(s, r, c, rows[r][c], true);
         }

@@ -814,13 +814,13 @@ namespace Dratazo.Sheets {
                 foreach (var kv in S.CellsIn(new CellRange(r, 0, r, Math.Max(0, S.MaxCol)))) {
                     if (kv.Value.FormatParser != null && kv.Value.FormatParser.FontSize > maxPt) maxPt = kv.Value.FormatParser.FontSize;
                 }
-                double want = Math.Max(20, Math.Ceiling(maxPt * 96.0 / 72.0 * 1.3 + 2));
+                double want = Math.Max(Sheet.DefaultRowH, Math.Ceiling(maxPt * 96.0 / 72.0 * 1.3 + 2));
                 double cur = S.RowHeight(r);
                 // A row is resized to fit its largest font if it would grow, if it has no custom
                 // height, or if its custom height is within 40 px of the new need. Rows given a
                 // much larger height by hand are kept.
                 if (Math.Abs(want - cur) > 0.5 && (want > cur || !S.RowH.ContainsKey(r) || cur <= needRow + 40)) {
-                    if (Math.Abs(want - 20) < .5) S.RowH.Remove(r); else S.RowH[r] = want;
+                    if (Math.Abs(want - Sheet.DefaultRowH) < .5) S.RowH.Remove(r); else S.RowH[r] = want;
                     grew = true;
                 }
             }
