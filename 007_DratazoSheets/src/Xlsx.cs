@@ -499,7 +499,8 @@ namespace Dratazo.Sheets
             if (dot >= 0) { int i = dot + 1; while (i < stripped.Length && (stripped[i] == '0' || stripped[i] == '#')) { decs++; i++; } }
             string lower = stripped.ToLowerInvariant();
             if (first.Contains("%")) { f.Num = NumberFormat.Percent; f.Decimals = decs; return; }
-            if (first.Contains("$") || first.Contains("€") || first.Contains("£")) { f.Num = NumberFormat.Currency; f.Decimals = decs; return; }
+            // A locale tag such as [$-409] holds a dollar sign but names no currency.
+            if (System.Text.RegularExpressions.Regex.IsMatch(first, "\\$(?!-)") || first.Contains("€") || first.Contains("£")) { f.Num = NumberFormat.Currency; f.Decimals = decs; return; }
             // An m with no 0 is taken as month or minute; with a digit placeholder present it is
             // assumed not to be a date.
             if (lower.IndexOfAny("ydh".ToCharArray()) >= 0 || (lower.Contains("m") && !lower.Contains("0"))) { f.Num = NumberFormat.Date; return; }

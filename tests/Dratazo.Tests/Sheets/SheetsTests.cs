@@ -1,4 +1,6 @@
 using System.IO;
+using System.IO.Compression;
+using System.Text.RegularExpressions;
 using Dratazo.Sheets;
 using Xunit;
 
@@ -156,6 +158,23 @@ namespace Dratazo.Tests.Sheets
         {
             var (wb, s) = Book("A1", "=\u0661+1");
             Assert.Equal("#ERROR!", Shown(wb, s, "A1"));
+        }
+
+        [Fact]
+        public void XlsxDateFormatWithALocaleTagLoadsAsDate()
+        {
+            var (wb, _) = Book("A1", "$5");
+            string path = Temp(".xlsx");
+            FileIO.Save(wb, path);
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Update))
+            {
+                ZipArchiveEntry e = zip.GetEntry("xl/styles.xml");
+                string xml; using (var r = new StreamReader(e.Open())) xml = r.ReadToEnd();
+                e.Delete();
+                using (var w = new StreamWriter(zip.CreateEntry("xl/styles.xml").Open()))
+                    w.Write(Regex.Replace(xml, "formatCode=\"[^\"]*\"", "formatCode=\"[$-409]dd/mm/yyyy\""));
+            }
+            Assert.Equal(NumberFormat.Date, FileIO.Load(path).Sheets[0].Get(0, 0).FormatParser.Num);
         }
     }
 }
