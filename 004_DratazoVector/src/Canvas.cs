@@ -1373,9 +1373,9 @@ namespace Dratazo.Vector {
 						SelBox b = CurrentBox();
 						// The handle index is turned into a screen direction, and rotating the box
 						// shifts it. Taking the result modulo 180 makes opposite handles share a
-						// cursor. For example, handle 3 at 0° gives (3*45+135) % 180 = 90, the
-						// north-south sector, so the cursor is SizeNS.
-						double a = ((h * 45 + 135) + b.Angle) % 180; if (a < 0) a += 180;
+						// cursor. For example, handle 3 (the right edge) at 0° gives (3*45+45) % 180 = 0,
+						// the east-west sector, so the cursor is SizeWE.
+						double a = ((h * 45 + 45) + b.Angle) % 180; if (a < 0) a += 180;
 						Cursor = a < 22.5 || a >= 157.5 ? Cursors.SizeWE : a < 67.5 ? Cursors.SizeNWSE : a < 112.5 ? Cursors.SizeNS : Cursors.SizeNESW;
 					} else Cursor = Cursors.Arrow;
 					break; }
