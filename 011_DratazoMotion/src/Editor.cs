@@ -319,9 +319,9 @@ namespace Dratazo.Motion
             var c = Comp;
             var sel = SelectedLayers;
             if (sel.Count == 0) return;
-            // When moving down, the layers are handled bottom first so that a moved layer is never
-            // stepped over by the next one.
-            if (delta > 0) sel.Reverse();
+            // When moving down or to the top, the layers are handled bottom first so that a moved
+            // layer is never stepped over by the next one and the selection keeps its own order.
+            if ((delta > 0 && delta != int.MaxValue) || delta == int.MinValue) sel.Reverse();
             foreach (var l in sel)
             {
                 var i = c.Layers.IndexOf(l);
